@@ -1,0 +1,53 @@
+namespace TorveTia.Params.Request
+{
+    /// <summary>
+    /// 0503 追加コンテンツ新規ダウンロード開始要求処理(/content_downloadstart.do) ＞ リクエスト
+    /// </summary>
+    public class ContentDownloadRequest
+    {
+        /// <summary>
+        /// APIバージョン
+        /// </summary>
+        public string api_version { get; set; } = "1";
+
+        /// <summary>
+        /// 型番
+        /// </summary>
+        public string product_model_name { get; set; } = "";
+
+        /// <summary>
+        /// デバイスＩＤ
+        /// </summary>
+        public string device_id { get; set; } = "";
+
+        /// <summary>
+        /// ファームウェアバージョン文字列
+        /// </summary>
+        public string firmware_version { get; set; } = "";
+
+        /// <summary>
+        /// 機能番号
+        /// </summary>
+        public string func_num { get; set; } = "";
+
+        /// <summary>
+        /// サブ機能番号
+        /// </summary>
+        public string sub_func_num { get; set; } = "";
+
+        /// <summary>
+        /// ファイルシーケンス
+        /// </summary>
+        public string file_seq { get; set; } = "";
+
+        /// <summary>
+        /// ランダム文字列
+        /// </summary>
+        public string rnd_string { get; set; }
+
+        /// <summary>
+        /// 取得ファイル数
+        /// </summary>
+        public string file_count { get; set; } = "";
+    }
+}
