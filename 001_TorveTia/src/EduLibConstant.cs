@@ -678,6 +678,28 @@ namespace TorveTia
             PDV_FAILURE				    /* 取得失敗 */
         }
 
+        /// <summary>
+        /// パケットのオプション（bit3-0: パケットステータス）
+        /// </summary>
+        public enum eOption : byte
+        {
+            OP_NORMAL = 0x00,			/* 通常 */
+            OP_START = 0x01,			/* 開始 */
+            OP_ERROR = 0x02,			/* エラー */
+            OP_ONGOING = 0x03,			/* 途中 */
+            OP_COMPLETE = 0x04			/* 完了 */
+        }
+
+        /// <summary>
+        /// 機器接続処理の結果
+        /// </summary>
+        public enum eConnectDeviceChangeStatus
+        {
+            DISCONNECT = 0,				/* 失敗 */
+            ALRADY_CONNECTED = 1,		/* 既に接続済み */
+            CONNECTED = 2				/* 新規接続確立 */
+        }
+
 
         /// <summary>
         /// リトライ処理系定数

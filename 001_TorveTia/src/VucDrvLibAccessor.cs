@@ -629,7 +629,7 @@ namespace TorveTia
                 deviceInfo.procSts_ProductModelName = eVucProcStatus.ProcStart;
                 deviceInfo.isResponse_ProductModelName = false;
 
-                ret = SendHdr((byte)EduLibConstant.eDevCommand.CMD_PRODUCT_NO, 0);
+                ret = SendHdr((byte)EduLibConstant.CMD_PRODUCT_NO, 0);
                 if (ret >= 0)
                 {
                     ret = -1;
@@ -692,7 +692,7 @@ namespace TorveTia
             {
                 deviceInfo.procSts_MacAddress = eVucProcStatus.ProcStart;
 
-                ret = SendHdr((byte)EduLibConstant.eDevCommand.CMD_GET_MAC_ADDRESS, 0);
+                ret = SendHdr((byte)EduLibConstant.CMD_GET_MAC_ADDRESS, 0);
                 if (ret >= 0)
                 {
                     ret = -1;
@@ -749,7 +749,7 @@ namespace TorveTia
             {
                 deviceInfo.procSts_FirmwareVersion = eVucProcStatus.ProcStart;
 
-                ret = SendHdr((byte)EduLibConstant.eDevCommand.CMD_PRODUCT_VER, 0);
+                ret = SendHdr((byte)EduLibConstant.CMD_PRODUCT_VER, 0);
                 if (ret >= 0)
                 {
                     ret = -1;
@@ -803,7 +803,7 @@ namespace TorveTia
             {
                 deviceInfo.procSts_StorageSize = eVucProcStatus.ProcStart;
 
-                ret = SendHdr((byte)EduLibConstant.eDevCommand.CMD_STO_INFO, 0);
+                ret = SendHdr((byte)EduLibConstant.CMD_STO_INFO, 0);
                 if (ret >= 0)
                 {
                     ret = -1;
@@ -859,7 +859,7 @@ namespace TorveTia
             {
                 deviceInfo.procSts_AddContents = eVucProcStatus.ProcStart;
 
-                ret = SendHdr((byte)EduLibConstant.eDevCommand.CMD_CONT_LIST, 0);
+                ret = SendHdr((byte)EduLibConstant.CMD_CONT_LIST, 0);
                 if (ret >= 0)
                 {
                     ret = -1;
@@ -921,7 +921,7 @@ namespace TorveTia
                 // ASCII text.
                 if (isAll)
                 {
-                    ret = SendHdr((byte)EduLibConstant.eDevCommand.CMD_DLT_CONTENT, 3);
+                    ret = SendHdr((byte)EduLibConstant.CMD_DLT_CONTENT, 3);
                 }
                 else
                 {
@@ -942,7 +942,7 @@ namespace TorveTia
                     byte[] dt = Encoding.ASCII.GetBytes(sb.ToString());
                     int dtSize = dt.Length;
 
-                    ret = SendData((byte)EduLibConstant.eDevCommand.CMD_DLT_CONTENT, 0x00, dt, dtSize);
+                    ret = SendData((byte)EduLibConstant.CMD_DLT_CONTENT, 0x00, dt, dtSize);
                 }
 
                 if (ret >= 0)
@@ -1037,7 +1037,7 @@ namespace TorveTia
 
                 deviceInfo.procSts_ContentsUpdate = eVucProcStatus.ProcStart;
 
-                ret = SendHdr((byte)EduLibConstant.eDevCommand.CMD_UPDATE, (byte)updMode);
+                ret = SendHdr((byte)EduLibConstant.CMD_UPDATE, (byte)updMode);
 
                 // READYコマンド(CMD_READY_TRANS)待機  & 受領返信
                 int sts_w = await LpUpdateWaitTransfer();
@@ -1174,14 +1174,14 @@ namespace TorveTia
                 // reported as 0.
                 if (fileSize == 0)
                 {
-                    ret = SendHdr((byte)EduLibConstant.eDevCommand.CMD_END_TRANS, 0x05);
+                    ret = SendHdr((byte)EduLibConstant.CMD_TRANS_FILE, 0x05);
                     return 0;
                 }
 
                 // The first frame carries the total file size as 8 bytes from the long; the chunks
                 // follow.
                 byte[] byteSize = BitConverter.GetBytes(fileSize);
-                ret = SendData((byte)EduLibConstant.eDevCommand.CMD_END_TRANS, 0x0E, byteSize, byteSize.Length);
+                ret = SendData((byte)EduLibConstant.CMD_TRANS_FILE, 0x0E, byteSize, byteSize.Length);
                 if (ret < 0)
                 {
                     deviceInfo.procSts_ContentsUpdate = eVucProcStatus.ProcUpdateErr_DataSend;
@@ -1207,7 +1207,7 @@ namespace TorveTia
                             byte[] byteAry = br.ReadBytes((int)sendSize);
 
                             byte option = (fileSize - fileOffset) > maxSendSize ? (byte)0x04 : (byte)0x05;            // 0x04:INDATA/0x05:LASTDATA
-                            ret = SendData((byte)EduLibConstant.eDevCommand.CMD_END_TRANS, option, byteAry, (int)sendSize);
+                            ret = SendData((byte)EduLibConstant.CMD_TRANS_FILE, option, byteAry, (int)sendSize);
                             if (ret < 0)
                             {
                                 deviceInfo.procSts_ContentsUpdate = eVucProcStatus.ProcUpdateErr_DataSend;
@@ -1273,7 +1273,7 @@ namespace TorveTia
                 UsbPacketHeader uph = new UsbPacketHeader();
 
                 // CONNECT
-                ret = SendHdr((byte)EduLibConstant.eDevCommand.CMD_CONTROL, 0x04);
+                ret = SendHdr((byte)EduLibConstant.CMD_CHK_STS, 0x04);
                 if (ret < 0)
                 {
                     return;
@@ -1309,11 +1309,11 @@ namespace TorveTia
                     uph.pktSize = BitConverter.ToUInt16(buffer, 4);
 
                     // Packets whose start code is not the reply code are ignored.
-                    if (uph.startCode == (UInt16)EduLibConstant.eHdrInfo.CodeReply)
+                    if (uph.startCode == (UInt16)EduLibConstant.PACKET_START_CODE)
                     {
                         switch (uph.cmd)
                         {
-                            case (byte)EduLibConstant.eDevCommand.CMD_END_TRANS:            // ALL-END転送終了
+                            case (byte)EduLibConstant.CMD_TRANS_FILE:            // ALL-END転送終了
                                 {
                                     // Option 0x01 on this command is the device's ready signal;
                                     // LpUpdateWaitTransfer waits for the resulting ProcUpdateStart
@@ -1324,15 +1324,15 @@ namespace TorveTia
                                     }
                                 }
                                 break;
-                            case (byte)EduLibConstant.eDevCommand.CMD_CONTROL:              // 制御コマンド
+                            case (byte)EduLibConstant.CMD_CHK_STS:              // 制御コマンド
                                 {
                                     switch (uph.opt)
                                     {
-                                        case (byte)EduLibConstant.eCtrlCmd.UTS_CONNECTED:
+                                        case (byte)EduLibConstant.eUsbTermSts.UTS_CONNECTED:
                                             EduLibCommon.OutputLog("★ UTS_CONNECTED ★");
                                             break;
 
-                                        case (byte)EduLibConstant.eCtrlCmd.UTS_CMDCTRL_BOOT:
+                                        case (byte)EduLibConstant.eUsbTermSts.UTS_CMDCTRL_BOOT:
                                             EduLibCommon.OutputLog("★ UTS_CMDCTRL_BOOT ★");
                                             // Boot marks the connection complete only while a
                                             // connect is in progress, so a boot report at any
@@ -1345,17 +1345,17 @@ namespace TorveTia
                                             }
                                             break;
 
-                                        case (byte)EduLibConstant.eCtrlCmd.UTS_PREPARE_UPDATE:
+                                        case (byte)EduLibConstant.eUsbTermSts.UTS_PREPARE_UPDATE:
                                             EduLibCommon.OutputLog("★ UTS_PREPARE_UPDATE ★");
                                             break;
 
-                                        case (byte)EduLibConstant.eCtrlCmd.UTS_VERIFYING:
+                                        case (byte)EduLibConstant.eUsbTermSts.UTS_VERIFYING:
                                             EduLibCommon.OutputLog("★ UTS_VERIFYING ★");
                                             deviceInfo.procSts_ContentsUpdate = eVucProcStatus.ProcUpdateVerify;
                                             progressDelegate.Invoke(1, uph.opt);
                                             break;
 
-                                        case (byte)EduLibConstant.eCtrlCmd.UTS_UPDATE_SUCCESS:
+                                        case (byte)EduLibConstant.eUsbTermSts.UTS_UPDATE_SUCCESS:
                                             EduLibCommon.OutputLog("★ UTS_UPDATE_SUCCESS ★");
                                             // Success is accepted only after UTS_VERIFYING has
                                             // moved the status to ProcUpdateVerify.
@@ -1365,7 +1365,7 @@ namespace TorveTia
                                             }
                                             break;
 
-                                        case (byte)EduLibConstant.eCtrlCmd.UTS_UPDATE_FAILURE:
+                                        case (byte)EduLibConstant.eUsbTermSts.UTS_UPDATE_FAILURE:
                                             EduLibCommon.OutputLog("★ UTS_UPDATE_FAILURE ★");
                                             if (deviceInfo.procSts_ContentsUpdate == eVucProcStatus.ProcUpdateStart)
                                             {
@@ -1374,7 +1374,7 @@ namespace TorveTia
                                             }
                                             break;
 
-                                        case (byte)EduLibConstant.eCtrlCmd.UTS_UPDATE_CANCEL:
+                                        case (byte)EduLibConstant.eUsbTermSts.UTS_UPDATE_CANCEL:
                                             EduLibCommon.OutputLog("★ UTS_UPDATE_CANCEL ★");
                                             if (deviceInfo.procSts_ContentsUpdate == eVucProcStatus.ProcUpdateStart)
                                             {
@@ -1382,7 +1382,7 @@ namespace TorveTia
                                             }
                                             break;
 
-                                        case (byte)EduLibConstant.eCtrlCmd.UTS_UPDATE_BLTERR:
+                                        case (byte)EduLibConstant.eUsbTermSts.UTS_UPDATE_BLTERR:
                                             EduLibCommon.OutputLog("★ UTS_UPDATE_BLTERR ★");
                                             // Accepted both before and after the ready signal, so
                                             // the error can end an update that never received
@@ -1397,7 +1397,7 @@ namespace TorveTia
                                     }
                                 }
                                 break;
-                            case (byte)EduLibConstant.eDevCommand.CMD_SEND_DATA:            // データ送信コマンド
+                            case (byte)EduLibConstant.CMD_PROGRESS:            // データ送信コマンド
                                 {
                                     // Progress is forwarded only while an update is running; the
                                     // option byte carries the progress value and the first
@@ -1411,7 +1411,7 @@ namespace TorveTia
                                     }
                                 }
                                 break;
-                            case (byte)EduLibConstant.eDevCommand.CMD_GET_MAC_ADDRESS:      // MACアドレス取得
+                            case (byte)EduLibConstant.CMD_GET_MAC_ADDRESS:      // MACアドレス取得
                                 {
                                     deviceInfo.MacAddress = "";
 
@@ -1438,7 +1438,7 @@ namespace TorveTia
                                     EduLibCommon.OutputLog("☆CMD_GET_MAC_ADDRESS", deviceInfo.MacAddress);
                                 }
                                 break;
-                            case (byte)EduLibConstant.eDevCommand.CMD_PRODUCT_NO:           // 品番取得
+                            case (byte)EduLibConstant.CMD_PRODUCT_NO:           // 品番取得
                                 {
                                     deviceInfo.ProductModelName = "";
 
@@ -1462,7 +1462,7 @@ namespace TorveTia
                                     EduLibCommon.OutputLog("☆CMD_PRODUCT_NO", deviceInfo.ProductModelName);
                                 }
                                 break;
-                            case (byte)EduLibConstant.eDevCommand.CMD_STO_INFO:             // ストレージサイズ取得
+                            case (byte)EduLibConstant.CMD_STO_INFO:             // ストレージサイズ取得
                                 {
                                     if (uph.opt == (byte)EduLibConstant.eOption.OP_NORMAL)
                                     {
@@ -1497,7 +1497,7 @@ namespace TorveTia
                                     EduLibCommon.OutputLog("opt", uph.opt.ToString());
                                 }
                                 break;
-                            case (byte)EduLibConstant.eDevCommand.CMD_PRODUCT_VER:          // バージョン取得
+                            case (byte)EduLibConstant.CMD_PRODUCT_VER:          // バージョン取得
                                 {
                                     if (uph.opt == (byte)EduLibConstant.eOption.OP_NORMAL)
                                     {
@@ -1521,7 +1521,7 @@ namespace TorveTia
                                 }
                                 break;
 
-                            case (byte)EduLibConstant.eDevCommand.CMD_DLT_CONTENT:          // 機器コンテンツデータ削除
+                            case (byte)EduLibConstant.CMD_DLT_CONTENT:          // 機器コンテンツデータ削除
                                 {
                                     EduLibCommon.OutputLog("☆CMD_DLT_CONTENT");
                                     EduLibCommon.OutputLog("opt", uph.opt.ToString());
@@ -1539,7 +1539,7 @@ namespace TorveTia
                                 }
                                 break;
 
-                            case (byte)EduLibConstant.eDevCommand.CMD_CONT_LIST:            // 機器追加コンテンツ＆管理情報取得
+                            case (byte)EduLibConstant.CMD_CONT_LIST:            // 機器追加コンテンツ＆管理情報取得
                                 {
                                     EduLibCommon.OutputLog("☆CMD_CONT_LIST");
                                     EduLibCommon.OutputLog("opt", uph.opt.ToString());

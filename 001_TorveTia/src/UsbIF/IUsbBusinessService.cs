@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using EduLibConstant;
+using static TorveTia.EduLibConstant;
 using System.Windows.Forms;
 using TorveTia.UsbIF.Entities;
 

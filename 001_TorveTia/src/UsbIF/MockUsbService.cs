@@ -1,10 +1,7 @@
 using TorveTia;
-using TorveTia.CustomControl;
 using TorveTia.Params;
 using TorveTia.Utility;
 using TorveTia.UsbIF.Entities;
-using TorveTia.Repository;
-using OmlNet;
 using OmlNetWrappers;
 using System;
 using System.Collections.Generic;
@@ -112,17 +109,17 @@ namespace TorveTia.UsbIF
                     State_OML_Init oML_Init = mos.State_OML_Init;
                     EduLibCommon.OutputLog("ConnectOnDeviceChange: OML_Init", EduLibCommon.GetEnumName(oML_Init));
                     // デバイス接続なし
-                    if (oML_Init == State_OML_Init.OML_W_NOT_FOUND) { return eUsbResultState_Connect.NotFound; }
+                    if (oML_Init == State_OML_Init.REF_OMLE_PVSEARCH) { return eUsbResultState_Connect.NotFound; }
                     // OML初期化エラー
-                    else if (oML_Init != State_OML_Init.OML_S_SUCCESS) { return eUsbResultState_Connect.Fail; }
+                    else if (oML_Init != State_OML_Init.REF_OMLE_OK) { return eUsbResultState_Connect.Fail; }
 
                     /// ･USB接続
                     State_OML_Connect oML_Connect = mos.State_OML_Connect;
                     EduLibCommon.OutputLog("ConnectOnDeviceChange: OML_ConnectAsync", EduLibCommon.GetEnumName(oML_Connect));
                     // タイムアウト
-                    if (oML_Connect == State_OML_Connect.OML_W_TIMEOUT) { return eUsbResultState_Connect.Timeout; }
+                    if (oML_Connect == State_OML_Connect.REF_OMLE_TIMEDOUT) { return eUsbResultState_Connect.Timeout; }
                     // USB接続エラー
-                    else if (oML_Connect != State_OML_Connect.OML_S_SUCCESS)
+                    else if (oML_Connect != State_OML_Connect.REF_OMLE_OK)
                     {
                         return eUsbResultState_Connect.Fail;
                     }
@@ -134,9 +131,9 @@ namespace TorveTia.UsbIF
                     State_OML_AuthChallengeV2 authC = mos.State_OML_AuthChallengeV2_Internal;
                     EduLibCommon.OutputLog("ConnectOnDeviceChange: OML_AuthChallengeV2Async", EduLibCommon.GetEnumName(authC));
                     // タイムアウト
-                    if (authC == State_OML_AuthChallengeV2.OML_W_TIMEOUT) { return eUsbResultState_Connect.Timeout; }
+                    if (authC == State_OML_AuthChallengeV2.REF_OMLE_TIMEDOUT) { return eUsbResultState_Connect.Timeout; }
                     // 認証エラー
-                    else if (authC != State_OML_AuthChallengeV2.OML_S_SUCCESS)
+                    else if (authC != State_OML_AuthChallengeV2.REF_OMLE_OK)
                     {
                         return eUsbResultState_Connect.Fail;
                     }
@@ -155,7 +152,7 @@ namespace TorveTia.UsbIF
                         State_OML_AuthChallengeV2 authCSdcard = mos.State_OML_AuthChallengeV2_Sdcard;
                         EduLibCommon.OutputLog("ConnectOnDeviceChange: OML_AuthChallengeV2Async", EduLibCommon.GetEnumName(authCSdcard));
                         // SDカード: コンテンツエリア保護状態
-                        if (authCSdcard == State_OML_AuthChallengeV2.OML_W_SDCARD_PROTECTED)
+                        if (authCSdcard == State_OML_AuthChallengeV2.REF_OMLE_SDPROTECTED)
                         {
                             // The protected, format-error and locked states only notify the
                             // callback. None of them returns early, and none sets
@@ -164,28 +161,28 @@ namespace TorveTia.UsbIF
                             /// 認証は後で行う
                         }
                         // SDカード: フォーマットエラー
-                        if (authCSdcard == State_OML_AuthChallengeV2.OML_W_SDCARD_INVALID)
+                        if (authCSdcard == State_OML_AuthChallengeV2.REF_OMLE_SDFORMATERR)
                         {
                             callback(eUsbConnectionCallbackState.SdcardFormatError);
                             /// 認証は後で行う
                         }
                         // デバイスロック
-                        if (authCSdcard == State_OML_AuthChallengeV2.OML_W_LOCKED)
+                        if (authCSdcard == State_OML_AuthChallengeV2.REF_OMLE_FORBIDDEN)
                         {
                             callback(eUsbConnectionCallbackState.SdcardForbidden);
                             /// 認証は後で行う
                         }
                         // タイムアウト
-                        if (authCSdcard == State_OML_AuthChallengeV2.OML_W_TIMEOUT) { return eUsbResultState_Connect.Timeout; }
+                        if (authCSdcard == State_OML_AuthChallengeV2.REF_OMLE_TIMEDOUT) { return eUsbResultState_Connect.Timeout; }
                         // OML_E_AUTH_REG_CHECKSUM
                         if (authCSdcard == State_OML_AuthChallengeV2.OML_E_AUTH_REG_CHECKSUM) { return eUsbResultState_Connect.Fail; }
                         // 登録エラー
                         if (authCSdcard == State_OML_AuthChallengeV2.OML_E_AUTH_REGISTRATION) { return eUsbResultState_Connect.Fail; }
                         // 認証エラー
-                        isSdcardAuthenticationRequest = (authCSdcard == State_OML_AuthChallengeV2.OML_W_SDCARD_AUTHENTICATION_REQUEST);
+                        isSdcardAuthenticationRequest = (authCSdcard == State_OML_AuthChallengeV2.REF_OMLE_NOAUTHINFO);
                         // Only OML_S_SUCCESS marks the card as authenticated. Every other
                         // non-returning state leaves it false until registration below sets it.
-                        DeviceInfo.IsAuthenticatedSdcard = authCSdcard == State_OML_AuthChallengeV2.OML_S_SUCCESS;
+                        DeviceInfo.IsAuthenticatedSdcard = authCSdcard == State_OML_AuthChallengeV2.REF_OMLE_OK;
                     }
                     // The callback's return value decides whether registration is attempted. It is
                     // called only when authentication was requested, because && short-circuits.
@@ -199,7 +196,7 @@ namespace TorveTia.UsbIF
                         State_OML_Normal updAuth = mos.State_OML_UpdateAuthInfo;
                         EduLibCommon.OutputLog("ConnectOnDeviceChange: OML_UpdateAuthInfoAsync", EduLibCommon.GetEnumName(updAuth));
                         // タイムアウト
-                        if (updAuth == State_OML_Normal.OML_W_TIMEOUT) { return eUsbResultState_Connect.Timeout; }
+                        if (updAuth == State_OML_Normal.REF_OMLE_TIMEDOUT) { return eUsbResultState_Connect.Timeout; }
                         // 認証エラー
                         else if (updAuth == State_OML_Normal.OML_E_AUTH_REGISTRATION) { return eUsbResultState_Connect.Fail; }
                         DeviceInfo.IsAuthenticatedSdcard = true;
@@ -423,11 +420,11 @@ namespace TorveTia.UsbIF
                     // Only the removal status from the file is simulated. The arguments and the
                     // stored sizes are not changed, so the sizes logged below are the values from
                     // before the call.
-                    if (ret == State_OML_Normal.OML_W_TIMEOUT)
+                    if (ret == State_OML_Normal.REF_OMLE_TIMEDOUT)
                     {
                         return eUsbResultState_Normal.Timeout;
                     }
-                    else if (ret != State_OML_Normal.OML_S_SUCCESS)
+                    else if (ret != State_OML_Normal.REF_OMLE_OK)
                     {
                         return eUsbResultState_Normal.Fail;
                     }
@@ -527,11 +524,11 @@ namespace TorveTia.UsbIF
 
                 // On a timeout or failure, progress stops at 0 or 10 and is never reported as 100.
                 var send = mockState.State_OML_Send;
-                if (send == State_OML_Normal.OML_W_TIMEOUT)
+                if (send == State_OML_Normal.REF_OMLE_TIMEDOUT)
                 {
                     return eUsbResultState_Update.Timeout;
                 }
-                else if (send != State_OML_Normal.OML_S_SUCCESS)
+                else if (send != State_OML_Normal.REF_OMLE_OK)
                 {
                     return eUsbResultState_Update.Fail;
                 }
@@ -656,13 +653,13 @@ namespace TorveTia.UsbIF
                     File.WriteAllText(mockFilePath, $@"
                     {{
                         ""isConnectedToOSLayer"" :                  true,
-                        ""State_OML_Init"" :                       {(int)State_OML_Init.OML_S_SUCCESS},
-                        ""State_OML_Connect"" :                    {(int)State_OML_Connect.OML_S_SUCCESS},
-                        ""State_OML_AuthChallengeV2_Internal"" :    {(int)State_OML_AuthChallengeV2.OML_S_SUCCESS},
-                        ""State_OML_AuthChallengeV2_Sdcard"" :      {(int)State_OML_AuthChallengeV2.OML_S_SUCCESS},
-                        ""State_OML_Remove"" :                     {(int)State_OML_Normal.OML_S_SUCCESS},
-                        ""State_OML_Send"" :                        {(int)State_OML_Normal.OML_S_SUCCESS},
-                        ""State_OML_UpdateAuthInfo"" :              {(int)State_OML_Normal.OML_S_SUCCESS},
+                        ""State_OML_Init"" :                       {(int)State_OML_Init.REF_OMLE_OK},
+                        ""State_OML_Connect"" :                    {(int)State_OML_Connect.REF_OMLE_OK},
+                        ""State_OML_AuthChallengeV2_Internal"" :    {(int)State_OML_AuthChallengeV2.REF_OMLE_OK},
+                        ""State_OML_AuthChallengeV2_Sdcard"" :      {(int)State_OML_AuthChallengeV2.REF_OMLE_OK},
+                        ""State_OML_Remove"" :                     {(int)State_OML_Normal.REF_OMLE_OK},
+                        ""State_OML_Send"" :                        {(int)State_OML_Normal.REF_OMLE_OK},
+                        ""State_OML_UpdateAuthInfo"" :              {(int)State_OML_Normal.REF_OMLE_OK},
                         ""UsbDeviceInfo"" : 
                         {{
                             ""DeviceId"" :                      ""12:34:56:78:90:12:34:56:78:90:12:34:12:34:56:78:90:12:34:56:78:90:12:34"",

@@ -26,6 +26,8 @@ namespace OmlNetWrappers {
         REF_OMLE_ABORTED = 70,
         REF_OMLE_TIMEDOUT = 80,
         REF_OMLE_FORBIDDEN = 90,
+        OML_E_AUTH_REG_CHECKSUM = 100,
+        OML_E_AUTH_REGISTRATION = 110,
     }
 
     public enum State_OML_Connect : int {
@@ -45,6 +47,8 @@ namespace OmlNetWrappers {
         REF_OMLE_NG = 20,
         REF_OMLE_ABORTED = 70,
         REF_OMLE_TIMEDOUT = 80,
+        OML_E_AUTH_REGISTRATION = 110,
+        SEND = 120,
     }
 
     public enum State_OML_Okng : int {

@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Gecko;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TorveTia.Tests
+{
+    /// <summary>
+    /// テストの共通処理：スタブサーバーを指す Config.ini、メイン画面の起動、ダイアログの応答、待機
+    /// </summary>
+    internal static class TestHelper
+    {
+        public const int PORT = 18181;
+
+        public static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>スタブサーバーを指す Config.ini を書く（PaymentDomain は設定値の反映を見るため）</summary>
+        public static void WriteConfig()
+        {
+            File.WriteAllText(Path.Combine(BaseDir, "Config.ini"),
+                "[Log]\nOutput=\n[Auth]\nAuthServerDomain=localhost\nAuthBaseUrl=http://{0}:" + PORT + "/\n"
+                + "ExternalLoginUrl=http://localhost:" + PORT + "/\nAuthResponseUrl=http://{0}:" + PORT + "/edulib-model/auth/login/success\n"
+                + "LogoutPageUrl=http://localhost:" + PORT + "/logout\n[GMO]\nPaymentDomain=pay.example\nPaymentBaseUrl=\n[Network]\nUseProxy=\n");
+        }
+
+        /// <summary>スタブサーバーを起動する</summary>
+        public static EduLibServer.Server StartServer()
+        {
+            var server = new EduLibServer.Server(PORT, Path.Combine(BaseDir, "catalogue.txt"));
+            server.Start();
+            return server;
+        }
+
+        /// <summary>電子辞書のモック状態を書く（null なら既定値のファイルを作らせる）</summary>
+        public static void WriteMock(string json)
+        {
+            string path = Path.Combine(BaseDir, "mock.txt");
+            File.Delete(path);
+            if (json != null) { File.WriteAllText(path, json); }
+        }
+
+        /// <summary>条件が成り立つまで待つ</summary>
+        public static void WaitUntil(Func<bool> condition, string what, int timeoutMs = 20000)
+        {
+            var limit = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.Now > limit) { throw new TimeoutException(what); }
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>表示中のダイアログのボタンを押し、そのダイアログの文を返す</summary>
+        public static string Answer(string buttonName, int timeoutMs = 20000)
+        {
+            FormMessage dialog = null;
+            WaitUntil(() => (dialog = OpenForms().OfType<FormMessage>().FirstOrDefault(f => f.Visible)) != null, "dialog", timeoutMs);
+            string text = null;
+            dialog.Invoke(new MethodInvoker(() =>
+            {
+                text = string.Join("@@@", new[] { "labelMessage", "labelText" }.Select(n => dialog.Controls.Find(n, true)[0].Text));
+                ((Button)dialog.Controls.Find(buttonName, true)[0]).PerformClick();
+            }));
+            WaitUntil(() => dialog.IsDisposed, "dialog closed");
+            return text;
+        }
+
+        public static Form[] OpenForms()
+        {
+            try { return Application.OpenForms.Cast<Form>().ToArray(); } catch (InvalidOperationException) { return new Form[0]; }
+        }
+    }
+
+    /// <summary>
+    /// 自分のスレッドでメイン画面を動かす（Program.Main と同じく EducationalLibrary を Application.Run する）
+    /// </summary>
+    internal sealed class RunningApp : IDisposable
+    {
+        public EducationalLibrary Form { get; private set; }
+        private readonly Thread thread;
+
+        public RunningApp()
+        {
+            var ready = new ManualResetEventSlim();
+            thread = new Thread(() =>
+            {
+                Form = new EducationalLibrary();
+                Form.Shown += (s, e) => ready.Set();
+                Application.Run(Form);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait(20000);
+        }
+
+        public GeckoWebBrowser Browser => Form.Controls.OfType<GeckoWebBrowser>().Single();
+
+        /// <summary>表示中のページのアドレスと文字</summary>
+        public string Url => Browser.Url?.AbsoluteUri ?? "";
+        public string Text => Browser.DocumentText;
+
+        /// <summary>ページに指定の文字が出るまで待つ</summary>
+        public void WaitForPage(string text, int timeoutMs = 20000)
+        {
+            TestHelper.WaitUntil(() => Text.Contains(text), "page with " + text + " (now " + Url + ": " + Text + ")", timeoutMs);
+        }
+
+        /// <summary>ページのリンクを押す</summary>
+        public void Click(string linkText)
+        {
+            LinkLabel link = null;
+            TestHelper.WaitUntil(() => (link = Links().FirstOrDefault(l => l.Text.Contains(linkText))) != null, "link " + linkText);
+            string href = (string)link.Tag;
+            Browser.Navigate(href);
+        }
+
+        private LinkLabel[] Links()
+        {
+            LinkLabel[] links = new LinkLabel[0];
+            Form.Invoke(new MethodInvoker(() => links = Browser.Controls[0].Controls.OfType<LinkLabel>().ToArray()));
+            return links;
+        }
+
+        public void Dispose()
+        {
+            Form.Invoke(new MethodInvoker(Form.Close));
+            thread.Join(10000);
+        }
+    }
+}
