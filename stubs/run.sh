@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # スタブサーバー（stubs/EduLibServer）とプログラムを今のディスプレイで起動する。先にビルドしておくこと。
-# プログラムは "TorveTia" の名前で動かす（Mono では二重起動の確認がこの名前で他のプロセスを探すため）。
+# Mono の実行ファイルを TorveTia の名前で写して使う（二重起動の確認は、この名前のプロセスを探すため）。
 cd "$(dirname "$0")/.." || exit 1
 out=001_TorveTia/bin/Debug/net48
 cp stubs/Config.ini "$out/Config.ini"
@@ -10,5 +10,6 @@ if ! pgrep -f "EduLibServer.exe" >/dev/null; then
   server=$!
   sleep 1
 fi
-(cd "$out" && MONO_IOMAP=all MONO_TRACE_LISTENER=Console.Out exec -a TorveTia mono TorveTia.exe)
+[ -x "$out/TorveTia" ] || cp "$(readlink -f "$(command -v mono)")" "$out/TorveTia"
+(cd "$out" && MONO_IOMAP=all MONO_TRACE_LISTENER=Console.Out ./TorveTia TorveTia.exe)
 [ -z "$server" ] || kill "$server"
