@@ -129,8 +129,16 @@ namespace TorveTia
         private async Task StartAsync()
         {
             this.isLoaded = true;
-            CheckVersion();
-            await ConnectDeviceAsync(false);
+            try
+            {
+                CheckVersion();
+                await ConnectDeviceAsync(false);
+            }
+            catch (Exception ex)
+            {
+                // プロキシ認証やメンテナンスなどで失敗しても最初のページは開く
+                EduLibCommon.OutputLog("起動時の通信エラー", ex.Message);
+            }
             string token = EduLibCommon.GetAccessToken();
             Navigate(string.IsNullOrEmpty(token) ? EduLibConstant.EXTERNAL_LOGIN_PAGE_URL : EduLibConstant.AUTH_MYLIBRARY_REQUEST_URL);
         }

@@ -12,9 +12,10 @@ namespace Gecko
         /// <summary>ユーザー設定</summary>
         public static PreferenceSet User { get; } = new PreferenceSet();
 
-        /// <summary>設定ファイルを読み込む（無ければ何もしない）</summary>
+        /// <summary>設定ファイルの内容をユーザー設定にする（ファイルが無ければ空）</summary>
         public static void Load(string filename)
         {
+            User.Clear();
             if (!File.Exists(filename)) { return; }
             var line = new Regex("^\\s*user_pref\\(\\s*\"((?:[^\"\\\\]|\\\\.)*)\"\\s*,\\s*(.*?)\\s*\\)\\s*;\\s*$");
             foreach (string text in File.ReadAllLines(filename, Encoding.UTF8))
@@ -56,6 +57,11 @@ namespace Gecko
         {
             get { lock (values) { return values.TryGetValue(name, out var v) ? v : null; } }
             set { lock (values) { values[name] = value; } }
+        }
+
+        internal void Clear()
+        {
+            lock (values) { values.Clear(); }
         }
 
         internal List<KeyValuePair<string, object>> Snapshot()

@@ -20,20 +20,42 @@ namespace TorveTia.Tests
         public static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
 
         /// <summary>スタブサーバーを指す Config.ini を書く（PaymentDomain は設定値の反映を見るため）</summary>
-        public static void WriteConfig()
+        public static void WriteConfig(string host = "localhost")
         {
             File.WriteAllText(Path.Combine(BaseDir, "Config.ini"),
-                "[Log]\nOutput=\n[Auth]\nAuthServerDomain=localhost\nAuthBaseUrl=http://{0}:" + PORT + "/\n"
-                + "ExternalLoginUrl=http://localhost:" + PORT + "/\nAuthResponseUrl=http://{0}:" + PORT + "/edulib-model/auth/login/success\n"
-                + "LogoutPageUrl=http://localhost:" + PORT + "/logout\n[GMO]\nPaymentDomain=pay.example\nPaymentBaseUrl=\n[Network]\nUseProxy=\n");
+                "[Log]\nOutput=\n[Auth]\nAuthServerDomain=" + host + "\nAuthBaseUrl=http://{0}:" + PORT + "/\n"
+                + "ExternalLoginUrl=http://" + host + ":" + PORT + "/\nAuthResponseUrl=http://{0}:" + PORT + "/edulib-model/auth/login/success\n"
+                + "LogoutPageUrl=http://" + host + ":" + PORT + "/logout\n[GMO]\nPaymentDomain=pay.example\nPaymentBaseUrl=\n[Network]\nUseProxy=\n");
         }
 
-        /// <summary>スタブサーバーを起動する</summary>
-        public static EduLibServer.Server StartServer()
+        /// <summary>スタブサーバーを起動する（追加の行はカタログの後ろに足す）</summary>
+        public static EduLibServer.Server StartServer(params string[] catalogueLines)
         {
-            var server = new EduLibServer.Server(PORT, Path.Combine(BaseDir, "catalogue.txt"));
+            return StartServerAt("localhost", catalogueLines);
+        }
+
+        public static EduLibServer.Server StartServerAt(string host, params string[] catalogueLines)
+        {
+            string catalogue = Path.Combine(BaseDir, "test-catalogue.txt");
+            File.WriteAllLines(catalogue, File.ReadAllLines(Path.Combine(BaseDir, "catalogue.txt")).Concat(catalogueLines));
+            var server = new EduLibServer.Server(PORT, catalogue, host);
             server.Start();
             return server;
+        }
+
+        /// <summary>Gecko の設定ファイルを書く（user_pref の行）</summary>
+        public static void WritePreferences(params string[] lines)
+        {
+            File.WriteAllLines(PreferencesPath, lines);
+        }
+
+        public static string PreferencesPath => Path.Combine(BaseDir, EduLibConstant.GECKO_PREFERENCES);
+
+        /// <summary>保存されたアクセストークン（無ければ空）</summary>
+        public static string StoredToken()
+        {
+            var line = File.Exists(PreferencesPath) ? File.ReadAllLines(PreferencesPath).FirstOrDefault(l => l.Contains("edulib.Authorization.localhost.access_token")) : null;
+            return line == null ? "" : line.Split('"')[3];
         }
 
         /// <summary>電子辞書のモック状態を書く（null なら既定値のファイルを作らせる）</summary>
@@ -63,7 +85,8 @@ namespace TorveTia.Tests
             string text = null;
             dialog.Invoke(new MethodInvoker(() =>
             {
-                text = string.Join("@@@", new[] { "labelMessage", "labelText" }.Select(n => dialog.Controls.Find(n, true)[0].Text));
+                string body = dialog.Controls.Find("labelText", true)[0].Text;
+                text = dialog.Controls.Find("labelMessage", true)[0].Text + (body.Length > 0 ? "@@@" + body : "");
                 ((Button)dialog.Controls.Find(buttonName, true)[0]).PerformClick();
             }));
             WaitUntil(() => dialog.IsDisposed, "dialog closed");
@@ -108,7 +131,7 @@ namespace TorveTia.Tests
         /// <summary>ページに指定の文字が出るまで待つ</summary>
         public void WaitForPage(string text, int timeoutMs = 20000)
         {
-            TestHelper.WaitUntil(() => Text.Contains(text), "page with " + text + " (now " + Url + ": " + Text + ")", timeoutMs);
+            TestHelper.WaitUntil(() => Text.Contains(text), "page with " + text + " (now " + Url + ": " + Text + ") forms: " + string.Join(",", TestHelper.OpenForms().Select(f => f.GetType().Name + "/" + f.Visible)), timeoutMs);
         }
 
         /// <summary>ページのリンクを押す</summary>
