@@ -7,7 +7,7 @@ namespace TorveTia.Params
     /// 追加コンテンツ情報格納クラス
     /// </summary>
     [DataContract]
-    class InstalledAddContentInfoUSB
+    public class InstalledAddContentInfoUSB
     {
         /// <summary>
         /// 機能番号

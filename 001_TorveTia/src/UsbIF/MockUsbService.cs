@@ -675,7 +675,7 @@ namespace TorveTia.UsbIF
                             ""IsAuthenticatedSdcard"" :         true,
                             ""AddContents"" : 
                             [
-                                {{ ""func_num"" : ""XX123"", ""content_version"" : ""123"", ""storage_kbn"" : 0 }}
+                                {{ ""FuncNum"" : ""XX123"", ""Version"" : ""123"", ""storage_kbn"" : 0 }}
                             ]
                         }}
                     }}");

@@ -93,6 +93,6 @@ namespace TorveTia.UsbIF.Entities
         /// <summary>
         /// 機器ストレージ状況、追加コンテンツ
         /// </summary>
-        internal List<Params.InstalledAddContentInfoUSB> AddContents { get; set; } = new List<Params.InstalledAddContentInfoUSB>();
+        public List<Params.InstalledAddContentInfoUSB> AddContents { get; set; } = new List<Params.InstalledAddContentInfoUSB>();
     }
 }
