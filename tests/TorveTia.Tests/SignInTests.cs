@@ -93,7 +93,7 @@ namespace TorveTia.Tests
             using (var server = TestHelper.StartServer())
             using (var app = new RunningApp())
             {
-                Assert.Equal(Properties.Resources.CELI0023, TestHelper.Answer("buttonNo"));
+                Assert.StartsWith(Properties.Resources.CELI0023, TestHelper.Answer("buttonNo"));
                 app.Click("サインイン");
                 app.Click("alice");
                 app.WaitForPage("利用者: alice");

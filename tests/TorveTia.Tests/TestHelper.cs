@@ -49,6 +49,21 @@ namespace TorveTia.Tests
             File.WriteAllLines(PreferencesPath, lines);
         }
 
+        /// <summary>スタブサーバーで利用者としてサインインしたトークンを設定ファイルに保存する</summary>
+        public static void SignInAs(EduLibServer.Server server, string user)
+        {
+            var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(server.BaseUrl + "JWTIssuer?user=" + user);
+            request.AllowAutoRedirect = false;
+            using (var response = request.GetResponse())
+            {
+                string token = response.Headers["Location"].Split('=')[1];
+                WritePreferences("user_pref(\"edulib.Authorization.localhost.access_token\", \"" + token + "\");");
+            }
+        }
+
+        /// <summary>電卓の説明ファイル（無ければ電卓はつながらない）</summary>
+        public static string CalculatorPath => Path.Combine(BaseDir, "calculator.txt");
+
         public static string PreferencesPath => Path.Combine(BaseDir, EduLibConstant.GECKO_PREFERENCES);
 
         /// <summary>保存されたアクセストークン（無ければ空）</summary>
@@ -81,7 +96,8 @@ namespace TorveTia.Tests
         public static string Answer(string buttonName, int timeoutMs = 20000)
         {
             FormMessage dialog = null;
-            WaitUntil(() => (dialog = OpenForms().OfType<FormMessage>().FirstOrDefault(f => f.Visible)) != null, "dialog", timeoutMs);
+            // 読み込みが済んで（レイヤーの上に）表示されてから押す
+            WaitUntil(() => (dialog = OpenForms().OfType<FormMessage>().FirstOrDefault(f => f.Visible && f.Owner is FormLayer)) != null, "dialog", timeoutMs);
             string text = null;
             dialog.Invoke(new MethodInvoker(() =>
             {
