@@ -550,8 +550,8 @@ namespace TorveTia
                 }
 
                 // Only the response is awaited asynchronously. The catch below covers failures up
-                // to this point and nothing that happens in the callback.
-                request.BeginGetResponse(iar =>
+                // to this point; a failure in the callback is only logged.
+                request.BeginGetResponse(iar => LogCallbackFailure(() =>
                     {
                         // レスポンスを受け取る
                         var response = request.EndGetResponse(iar);
@@ -570,8 +570,8 @@ namespace TorveTia
                         if (response.ContentType.Contains("json")) {
                             byte[] resultCon = new byte[fileSize];
                             // This exception, and every other one thrown in this lambda, is raised
-                            // on the I/O callback thread. The catch in ExecDownload does not see
-                            // it, and IsDownloadEnd stays false.
+                            // on the I/O callback thread and only logged by LogCallbackFailure, and
+                            // IsDownloadEnd stays false.
                             stream.Read(resultCon, 0, fileSize);
                             request.Abort();
                             throw new WebException(Encoding.UTF8.GetString(resultCon));
@@ -629,7 +629,7 @@ namespace TorveTia
                         // download therefore runs as a chain of 4 KB asynchronous reads after
                         // ExecDownload has already returned.
                         stream.BeginRead(bytes, 0, 4 * 1024, new AsyncCallback(ReadCallback), state);
-                    },
+                    }),
                     null);
             }
             catch (Exception e)
@@ -727,9 +727,23 @@ namespace TorveTia
                 // EduLibのログ出力
                 EduLibCommon.OutputLog(e.Message);
                 EduLibCommon.OutputLog(e.StackTrace);
-                // A rethrow here happens on a thread-pool callback, so no caller catches it. The
-                // log lines above are the only record.
-                throw;
+                // This runs on a thread-pool callback, so no caller could catch a rethrow. The log
+                // lines above are the only record, and IsDownloadEnd stays false.
+            }
+        }
+
+        /// <summary>
+        /// 受信側のコールバックを実行し、失敗はログに残すだけにします（スレッドプールに例外を投げない）。
+        /// </summary>
+        /// <param name="callback">コールバック処理</param>
+        private static void LogCallbackFailure(Action callback) {
+            try {
+                callback();
+            }
+            catch (Exception e) {
+                // EduLibのログ出力
+                EduLibCommon.OutputLog(e.Message);
+                EduLibCommon.OutputLog(e.StackTrace);
             }
         }
 

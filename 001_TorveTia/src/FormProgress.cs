@@ -30,7 +30,7 @@ namespace TorveTia
         /// <param name="notice">注意文</param>
         public void SetText(string target, string percent, string notice)
         {
-            if (this.InvokeRequired)
+            if (this.IsHandleCreated && this.InvokeRequired)
             {
                 this.BeginInvoke(new MethodInvoker(() => SetText(target, percent, notice)));
                 return;

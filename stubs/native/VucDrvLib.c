@@ -8,7 +8,8 @@
  * コンテンツ一覧（CMD_CONT_LIST の応答の文字）は、導入済みコンテンツ1件につき
  *   "機能番号,サブ機能番号,版\n"
  * を並べたもの。書き込まれたファイルの1行目が "EDULIB func_num=F sub_func_num=S version=V" なら
- * そのコンテンツを一覧に加え（同じ機能番号は置き換え）、"EDULIB firmware version=V" なら版を更新する。
+ * そのコンテンツを一覧に加え（同じ機能番号は置き換え、" seq=N" の2ファイル目以降は足す）、
+ * "EDULIB firmware version=V" なら版を更新する。
  * 書き込み・削除の結果は説明ファイルに書き戻す。
  */
 #define _GNU_SOURCE
@@ -176,13 +177,17 @@ static int finish_update(void)
         if (recv_len > c.free_size) return -1;
         token(line, "sub_func_num=", sub, sizeof sub);
         token(line, "version=", ver, sizeof ver);
+        char seq[16];
         for (i = 0; i < c.count && strcmp(c.contents[i].func, func) != 0; i++) ;
-        if (i == c.count) { if (c.count == MAX_CONTENTS) return -1; c.count++; }
-        else { c.free_size += c.contents[i].size; c.used_size -= c.contents[i].size; }
+        if (i == c.count) { if (c.count == MAX_CONTENTS) return -1; c.count++; c.contents[i].size = 0; }
+        else if (token(line, "seq=", seq, sizeof seq) == NULL || atoi(seq) <= 1) {
+            /* 1ファイル目は置き換え、2ファイル目からは同じコンテンツに足す */
+            c.free_size += c.contents[i].size; c.used_size -= c.contents[i].size; c.contents[i].size = 0;
+        }
         snprintf(c.contents[i].func, sizeof c.contents[i].func, "%s", func);
         snprintf(c.contents[i].sub, sizeof c.contents[i].sub, "%s", sub);
         snprintf(c.contents[i].ver, sizeof c.contents[i].ver, "%s", ver);
-        c.contents[i].size = recv_len;
+        c.contents[i].size += recv_len;
         c.free_size -= recv_len;
         c.used_size += recv_len;
     }

@@ -52,12 +52,17 @@ namespace TorveTia.Tests
         /// <summary>スタブサーバーで利用者としてサインインしたトークンを設定ファイルに保存する</summary>
         public static void SignInAs(EduLibServer.Server server, string user)
         {
+            WritePreferences("user_pref(\"edulib.Authorization.localhost.access_token\", \"" + Token(server, user) + "\");");
+        }
+
+        /// <summary>スタブサーバーのサインインで利用者のトークンを得る</summary>
+        public static string Token(EduLibServer.Server server, string user)
+        {
             var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(server.BaseUrl + "JWTIssuer?user=" + user);
             request.AllowAutoRedirect = false;
             using (var response = request.GetResponse())
             {
-                string token = response.Headers["Location"].Split('=')[1];
-                WritePreferences("user_pref(\"edulib.Authorization.localhost.access_token\", \"" + token + "\");");
+                return response.Headers["Location"].Split('=')[1];
             }
         }
 

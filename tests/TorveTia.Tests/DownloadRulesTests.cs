@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using TorveTia.Params;
+using TorveTia.Params.Request;
+using TorveTia.UsbIF;
+using TorveTia.UsbIF.Entities;
+using Xunit;
+
+namespace TorveTia.Tests
+{
+    /// <summary>ダウンロードの規則（ファイル名・フォルダ外の名前・JSON のエラー・進捗）と電子辞書への書き込みの結果</summary>
+    public class DownloadRulesTests : IDisposable
+    {
+        private readonly string tmpDir = EduLibCommon.CreateTempDlDirectory();
+
+        public DownloadRulesTests()
+        {
+            TestHelper.WriteConfig();
+            EduLibConfig.Initialize();
+            EduLibConstant.Initialize();
+        }
+
+        public void Dispose()
+        {
+            EduLibCommon.DeleteTempDlDirectory(tmpDir);
+        }
+
+        private static EduLibSrvAccessor Accessor(EduLibServer.Server server)
+        {
+            return new EduLibSrvAccessor(typeof(EducationalLibrary).Assembly.Location, EduLibConstant.AUTH_SERVER_BASE_URL, TestHelper.Token(server, "alice"), new ProxyInfo());
+        }
+
+        private static ContentDownloadRequest Request(string funcNum, int seq, int count)
+        {
+            return new ContentDownloadRequest { func_num = funcNum, file_seq = seq.ToString(), file_count = count.ToString() };
+        }
+
+        private static string ProgressText(FormProgress form) => string.Join("|", form.Controls.Cast<System.Windows.Forms.Control>().Select(c => c.Text));
+
+        [Fact]
+        public void DownloadNamesTheFileFromTheHeaderAndShowsProgressPerFile()
+        {
+            using (var server = TestHelper.StartServer())
+            using (var form = new FormProgress())
+            {
+                var accessor = Accessor(server);
+                accessor.RequestContentDownload(Request("0012", 1, 2), form, tmpDir, "英和辞典", "2");
+                TestHelper.WaitUntil(() => accessor.IsDownloadEnd, "download");
+                Assert.Equal(Path.Combine(tmpDir, "英和辞典_1.bin"), EduLibCommon.GetDlFileName(tmpDir));
+                Assert.StartsWith("EDULIB func_num=0012", File.ReadAllLines(EduLibCommon.GetDlFileName(tmpDir))[0]);
+                // 1ファイル目/2ファイル: 50%
+                Assert.Equal(string.Format(Properties.Resources.CELI0001, "英和辞典") + "|" + string.Format(Properties.Resources.CELI0003, 50) + "|", ProgressText(form));
+            }
+        }
+
+        [Fact]
+        public void RefusedDownloadsWriteNothing()
+        {
+            using (var server = TestHelper.StartServer("Content=0666,000,../outside,1.00,1,100"))
+            using (var form = new FormProgress())
+            {
+                // メイン画面と同じく同期コンテキストのないスレッドから呼ぶ（受信側の例外は記録だけになる）
+                var accessor = Accessor(server);
+                var outside = Accessor(server);
+                Task.Run(() =>
+                {
+                    // JSON のエラー本文（ファイル順序が範囲外）
+                    accessor.RequestContentDownload(Request("0012", 9, 2), form, tmpDir, "英和辞典", "2");
+                    // フォルダの外を指す名前
+                    outside.RequestContentDownload(Request("0666", 1, 1), form, tmpDir, "outside", "1");
+                }).Wait();
+                System.Threading.Thread.Sleep(1000);
+                Assert.False(accessor.IsDownloadEnd);
+                Assert.False(outside.IsDownloadEnd);
+                Assert.Empty(Directory.GetFiles(tmpDir));
+                Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(tmpDir), "outside_1.bin")));
+            }
+        }
+
+        [Fact]
+        public async Task DictionaryUpdateResults()
+        {
+            string file = Path.Combine(tmpDir, "content.bin");
+            File.WriteAllText(file, "EDULIB");
+            var reported = new List<int>();
+            var progress = new SynchronousProgress(reported);
+
+            var service = new MockUsbService();
+            Assert.Equal(eUsbResultState_Update.Fail, await service.Update(EduLibConstant.eUpdSts.UPD_EXTN, file, "0012", "英和辞典", "1.10", null, progress, 1, 1, ""));
+
+            TestHelper.WriteMock(DeviceTests.MockJson());
+            await service.ConnectOnDeviceChange(s => true);
+            Assert.Equal(eUsbResultState_Update.UpdateErr_FileAccess, await service.Update(EduLibConstant.eUpdSts.UPD_EXTN, file + ".none", "0012", "英和辞典", "1.10", null, progress, 1, 1, ""));
+            Assert.Empty(reported);
+
+            // 途中のファイルは 90 を通らない
+            Assert.Equal(eUsbResultState_Update.Success, await service.Update(EduLibConstant.eUpdSts.UPD_EXTN, file, "0012", "英和辞典", "1.10", null, progress, 2, 3, ""));
+            Assert.Equal(new[] { 0, 30, 60, 100 }, reported.ToArray());
+
+            TestHelper.WriteMock(DeviceTests.MockJson(send: 80));
+            Assert.Equal(eUsbResultState_Update.Timeout, await service.Update(EduLibConstant.eUpdSts.UPD_EXTN, file, "0012", "英和辞典", "1.10", null, progress, 2, 3, ""));
+            TestHelper.WriteMock(DeviceTests.MockJson(send: 20));
+            Assert.Equal(eUsbResultState_Update.Fail, await service.Update(EduLibConstant.eUpdSts.UPD_EXTN, file, "0012", "英和辞典", "1.10", null, progress, 2, 3, ""));
+            TestHelper.WriteMock(null);
+        }
+
+        /// <summary>報告をその場で記録する IProgress</summary>
+        private sealed class SynchronousProgress : IProgress<int>
+        {
+            private readonly List<int> reported;
+            public SynchronousProgress(List<int> reported) { this.reported = reported; }
+            public void Report(int value) { reported.Add(value); }
+        }
+    }
+}
