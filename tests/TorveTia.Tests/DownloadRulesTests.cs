@@ -38,13 +38,11 @@ namespace TorveTia.Tests
             return new ContentDownloadRequest { func_num = funcNum, file_seq = seq.ToString(), file_count = count.ToString() };
         }
 
-        private static string ProgressText(FormProgress form) => string.Join("|", form.Controls.Cast<System.Windows.Forms.Control>().Select(c => c.Text));
-
         [Fact]
         public void DownloadNamesTheFileFromTheHeaderAndShowsProgressPerFile()
         {
+            var form = TestHelper.ShowProgress();
             using (var server = TestHelper.StartServer())
-            using (var form = new FormProgress())
             {
                 var accessor = Accessor(server);
                 accessor.RequestContentDownload(Request("0012", 1, 2), form, tmpDir, "英和辞典", "2");
@@ -52,8 +50,10 @@ namespace TorveTia.Tests
                 Assert.Equal(Path.Combine(tmpDir, "英和辞典_1.bin"), EduLibCommon.GetDlFileName(tmpDir));
                 Assert.StartsWith("EDULIB func_num=0012", File.ReadAllLines(EduLibCommon.GetDlFileName(tmpDir))[0]);
                 // 1ファイル目/2ファイル: 50%
-                Assert.Equal(string.Format(Properties.Resources.CELI0001, "英和辞典") + "|" + string.Format(Properties.Resources.CELI0003, 50) + "|", ProgressText(form));
+                TestHelper.WaitUntil(() => TestHelper.ProgressText(form).Length > 2, "progress");
+                Assert.Equal(string.Format(Properties.Resources.CELI0001, "英和辞典") + "|" + string.Format(Properties.Resources.CELI0003, 50) + "|", TestHelper.ProgressText(form));
             }
+            TestHelper.Close(form);
         }
 
         [Fact]

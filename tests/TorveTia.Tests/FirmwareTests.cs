@@ -69,8 +69,8 @@ namespace TorveTia.Tests
             EduLibConfig.Initialize();
             EduLibConstant.Initialize();
             string tmpDir = EduLibCommon.CreateTempDlDirectory();
+            var form = TestHelper.ShowProgress();
             using (var server = TestHelper.StartServer())
-            using (var form = new FormProgress())
             {
                 var accessor = new EduLibSrvAccessor(typeof(EducationalLibrary).Assembly.Location, EduLibConstant.AUTH_SERVER_BASE_URL, "", new ProxyInfo());
                 accessor.RequestForcedFirmwareDownload(new DeviceInfo { product_model_name = "FX-CG50", firmware_version = "2.50" }, form, tmpDir, EduLibConstant.FILE_TYPE_ROM);
@@ -78,8 +78,9 @@ namespace TorveTia.Tests
                 Assert.Equal("3.70", accessor.FwVersion);
                 Assert.Equal("FX-CG50_3.70.rom", Path.GetFileName(EduLibCommon.GetDlFileName(tmpDir)));
                 // 最後の読み込みで 100%、強制アップデートでは注意文も出る
-                Assert.Contains(string.Format(Properties.Resources.CELI0003, 100) + "|" + Properties.Resources.CELI0005, string.Join("|", new[] { form.Controls[0].Text, form.Controls[1].Text, form.Controls[2].Text }));
+                TestHelper.WaitUntil(() => TestHelper.ProgressText(form).Contains(string.Format(Properties.Resources.CELI0003, 100) + "|" + Properties.Resources.CELI0005), "progress 100%");
             }
+            TestHelper.Close(form);
             EduLibCommon.DeleteTempDlDirectory(tmpDir);
         }
     }

@@ -114,6 +114,37 @@ namespace TorveTia.Tests
             return text;
         }
 
+        /// <summary>進捗フォームを自分のスレッドで表示する（メイン画面と同じく UI スレッドで動かす）</summary>
+        public static FormProgress ShowProgress()
+        {
+            FormProgress form = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                form = new FormProgress();
+                form.Shown += (s, e) => ready.Set();
+                Application.Run(form);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait(20000);
+            return form;
+        }
+
+        /// <summary>進捗フォームの表示文（| 区切り）</summary>
+        public static string ProgressText(FormProgress form)
+        {
+            string text = null;
+            form.Invoke(new MethodInvoker(() => text = string.Join("|", form.Controls.Cast<Control>().Select(c => c.Text))));
+            return text;
+        }
+
+        public static void Close(Form form)
+        {
+            form.Invoke(new MethodInvoker(form.Close));
+        }
+
         public static Form[] OpenForms()
         {
             try { return Application.OpenForms.Cast<Form>().ToArray(); } catch (InvalidOperationException) { return new Form[0]; }
