@@ -128,8 +128,10 @@ public static unsafe class OmlApi
     {
         if (postMessage == null)
         {
+            // Mono の WinForms のメッセージキューへ積む（PostMessage(IntPtr, Msg, IntPtr, IntPtr)）
             postMessage = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI")
-                .GetMethod("PostMessage", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                .GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+                .First(m => m.Name == "PostMessage" && m.GetParameters().Length == 4);
         }
         Type msgType = postMessage.GetParameters()[1].ParameterType;
         postMessage.Invoke(null, new object[] { (IntPtr)owner, Enum.ToObject(msgType, WM_OML), (IntPtr)state, (IntPtr)lParam });
@@ -334,7 +336,7 @@ public static unsafe class OmlApi
 
     public static int OML_EndContents(tagOML* oml, HWND__* owner, int asCancel) => Accept(owner, OK);
 
-    /// <summary>ファイルを読み込みながら SEND で進捗(%)を通知し、現在のフォルダに保存する</summary>
+    /// <summary>ファイルを読み込み、SEND で進捗(%)を通知してから、現在のフォルダに保存する</summary>
     public static int OML_Send(tagOML* oml, _iobuf* fp, sbyte* mdsrKey, int isMdsrNew, int isXorEncrypt, sbyte* destName, HWND__* owner)
     {
         Device d = Of(oml);
@@ -349,9 +351,13 @@ public static unsafe class OmlApi
             while ((n = (int)c_fread(buf, (UIntPtr)1, (UIntPtr)buf.Length, file)) > 0)
             {
                 data.AddRange(buf.Take(n));
-                Post((HWND__*)h, SEND, Math.Min(99, data.Count * 100 / (data.Count + 1)));
             }
-            Post((HWND__*)h, SEND, 100);
+            // 8 KB 送るごとに進捗を通知する
+            for (int sent = Math.Min(8192, data.Count); ; sent = Math.Min(sent + 8192, data.Count))
+            {
+                Post((HWND__*)h, SEND, data.Count == 0 ? 100 : (int)(sent * 100L / data.Count));
+                if (sent >= data.Count) { break; }
+            }
             lock (d) { d.Files[(d.CurrentPath.Length == 0 ? "" : d.CurrentPath + "/") + dest] = data.ToArray(); }
             Post((HWND__*)h, OK, 0);
         });
