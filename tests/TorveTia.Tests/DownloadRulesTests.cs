@@ -41,7 +41,7 @@ namespace TorveTia.Tests
         [Fact]
         public void DownloadNamesTheFileFromTheHeaderAndShowsProgressPerFile()
         {
-            var form = TestHelper.ShowProgress();
+            var form = TestHelper.RunOnOwnThread(() => new FormProgress());
             using (var server = TestHelper.StartServer())
             {
                 var accessor = Accessor(server);

@@ -69,7 +69,7 @@ namespace TorveTia.Tests
             EduLibConfig.Initialize();
             EduLibConstant.Initialize();
             string tmpDir = EduLibCommon.CreateTempDlDirectory();
-            var form = TestHelper.ShowProgress();
+            var form = TestHelper.RunOnOwnThread(() => new FormProgress());
             using (var server = TestHelper.StartServer())
             {
                 var accessor = new EduLibSrvAccessor(typeof(EducationalLibrary).Assembly.Location, EduLibConstant.AUTH_SERVER_BASE_URL, "", new ProxyInfo());

@@ -29,26 +29,14 @@ namespace TorveTia.Tests
 
             public OwnerWindow(Action<Message> forward)
             {
-                var ready = new ManualResetEventSlim();
-                OwnerForm created = null;
-                var thread = new Thread(() =>
-                {
-                    created = new OwnerForm { Forward = forward, ShowInTaskbar = false };
-                    created.Shown += (s, e) => ready.Set();
-                    Application.Run(created);
-                });
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.IsBackground = true;
-                thread.Start();
-                ready.Wait(20000);
-                form = created;
+                form = TestHelper.RunOnOwnThread(() => new OwnerForm { Forward = forward, ShowInTaskbar = false });
             }
 
             public IntPtr Handle => form.Handle;
 
             public void Run(Action action) => form.Invoke(new MethodInvoker(action));
 
-            public void Dispose() => form.Invoke(new MethodInvoker(form.Close));
+            public void Dispose() => TestHelper.Close(form);
         }
 
         private static WindowMessage ToWindowMessage(Message m) => new WindowMessage { Msg = m.Msg, WParam = m.WParam.ToInt32(), LParam = m.LParam.ToInt32() };

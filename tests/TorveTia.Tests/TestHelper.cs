@@ -114,14 +114,14 @@ namespace TorveTia.Tests
             return text;
         }
 
-        /// <summary>進捗フォームを自分のスレッドで表示する（メイン画面と同じく UI スレッドで動かす）</summary>
-        public static FormProgress ShowProgress()
+        /// <summary>フォームを自分のスレッドで表示し、メッセージを回す（メイン画面と同じく UI スレッドで動かす）</summary>
+        public static T RunOnOwnThread<T>(Func<T> create) where T : Form
         {
-            FormProgress form = null;
+            T form = null;
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
-                form = new FormProgress();
+                form = create();
                 form.Shown += (s, e) => ready.Set();
                 Application.Run(form);
             });
@@ -156,23 +156,7 @@ namespace TorveTia.Tests
     /// </summary>
     internal sealed class RunningApp : IDisposable
     {
-        public EducationalLibrary Form { get; private set; }
-        private readonly Thread thread;
-
-        public RunningApp()
-        {
-            var ready = new ManualResetEventSlim();
-            thread = new Thread(() =>
-            {
-                Form = new EducationalLibrary();
-                Form.Shown += (s, e) => ready.Set();
-                Application.Run(Form);
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            ready.Wait(20000);
-        }
+        public EducationalLibrary Form { get; } = TestHelper.RunOnOwnThread(() => new EducationalLibrary());
 
         public GeckoWebBrowser Browser => Form.Controls.OfType<GeckoWebBrowser>().Single();
 
@@ -204,8 +188,7 @@ namespace TorveTia.Tests
 
         public void Dispose()
         {
-            Form.Invoke(new MethodInvoker(Form.Close));
-            thread.Join(10000);
+            TestHelper.Close(Form);
         }
     }
 }
