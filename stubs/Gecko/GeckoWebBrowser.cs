@@ -39,9 +39,6 @@ namespace Gecko
         /// <summary>表示中のページの文字</summary>
         public string DocumentText { get; private set; } = "";
 
-        /// <summary>ページを表示し終えたとき</summary>
-        public event EventHandler DocumentCompleted;
-
         public GeckoWebBrowser()
         {
             Controls.Add(panel);
@@ -203,7 +200,6 @@ namespace Gecko
                 panel.ResumeLayout();
                 if (uri != null) { currentSpec = uri.AbsoluteUri; }
                 DocumentText = string.Join("\n", items.ConvertAll(i => i.Key));
-                DocumentCompleted?.Invoke(this, EventArgs.Empty);
             };
             if (IsHandleCreated) { BeginInvoke(show); } else { show(); }
         }

@@ -11,11 +11,9 @@ namespace Gecko
         /// <summary>プロトコルハンドラの契約ID（スキーム名を付けて使う）</summary>
         public const string PROTOCOL_CONTRACT = "@mozilla.org/network/protocol;1?name=";
 
-        public static bool IsInitialized { get; private set; }
-
+        /// <summary>初期化（スタンドインでは準備するものがない）</summary>
         public static void Initialize(string binDirectory)
         {
-            IsInitialized = true;
         }
 
         /// <summary>契約IDにファクトリを登録する</summary>

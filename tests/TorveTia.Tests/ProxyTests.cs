@@ -40,11 +40,18 @@ namespace TorveTia.Tests
             TestHelper.WriteConfig();
         }
 
-        /// <summary>表示された FormProxy に入力してボタンを押す</summary>
-        private static void AnswerProxy(string user, string password, string buttonName)
+        /// <summary>表示されるまで待った FormProxy</summary>
+        private static FormProxy VisibleProxyForm()
         {
             FormProxy form = null;
             TestHelper.WaitUntil(() => (form = TestHelper.OpenForms().OfType<FormProxy>().FirstOrDefault(f => f.Visible)) != null, "FormProxy");
+            return form;
+        }
+
+        /// <summary>表示された FormProxy に入力してボタンを押す</summary>
+        private static void AnswerProxy(string user, string password, string buttonName)
+        {
+            FormProxy form = VisibleProxyForm();
             form.Invoke(new MethodInvoker(() =>
             {
                 form.Controls.Find("textUserName", true)[0].Text = user;
@@ -57,8 +64,7 @@ namespace TorveTia.Tests
         /// <summary>表示された FormProxy のユーザー名</summary>
         private static string ProxyUserName()
         {
-            FormProxy form = null;
-            TestHelper.WaitUntil(() => (form = TestHelper.OpenForms().OfType<FormProxy>().FirstOrDefault(f => f.Visible)) != null, "FormProxy");
+            FormProxy form = VisibleProxyForm();
             string name = null;
             form.Invoke(new MethodInvoker(() => name = form.Controls.Find("textUserName", true)[0].Text));
             return name;
