@@ -1,5 +1,5 @@
 // スタンドイン: ネイティブOMLライブラリ（機器通信）とCランタイムの呼び出し。
-// 常に接続済みで全要求を受け付ける機器を、メモリ上の小さなファイルツリーで模擬する。
+// 常に接続済みで全要求を受け付ける機器（接続だけは初期化の後）を、メモリ上の小さなファイルツリーで模擬する。
 // 非同期要求の結果は、本物と同じくウィンドウメッセージ 32868 で owner ウィンドウへ通知する
 // （WParam: 状態、LParam: 32bit に収まるアドレスの結果構造体、または進捗）。
 using System;
@@ -161,7 +161,12 @@ public static unsafe class OmlApi
 
     public static int OML_Deinit(tagOML* oml) => OK;
 
-    public static int OML_Connect(tagOML* oml, HWND__* owner) => Accept(owner, OK);
+    /// <summary>接続要求（OML_Init で初期化していないOMLオブジェクトの要求は受け付けない）</summary>
+    public static int OML_Connect(tagOML* oml, HWND__* owner)
+    {
+        lock (devices) { if (!devices.ContainsKey((IntPtr)oml)) { return 0; } }
+        return Accept(owner, OK);
+    }
 
     public static int OML_Disconnect(tagOML* oml, HWND__* owner) => Accept(owner, OK);
 

@@ -54,7 +54,12 @@ namespace TorveTia.Tests
             using (var owner = new OwnerWindow(m => oml?.WndProc(ToWindowMessage(m))))
             {
                 oml = new OmlNet(owner.Handle);
+                // 初期化前の接続は受け付けられず、後の要求の結果を横取りしない
+                Assert.False(oml.OML_Connect(new TaskCompletionSource<Result_OML_Connect>()));
                 Assert.Equal(State_OML_Init.REF_OMLE_OK, oml.OML_Init(new REF_OML_TIMEOUTS_T(), new REF_OML_RETRY_T()).State);
+                var early = new TaskCompletionSource<Result_OML_GetCapacity>();
+                Assert.True(oml.OML_GetCapacity("", early));
+                Assert.True(early.Task.Wait(10000));
                 var connect = new TaskCompletionSource<Result_OML_Connect>();
                 Assert.True(oml.OML_Connect(connect));
                 Assert.True(connect.Task.Wait(10000));

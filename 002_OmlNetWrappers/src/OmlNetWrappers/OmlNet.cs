@@ -157,8 +157,10 @@ public unsafe bool OML_Connect(TaskCompletionSource<Result_OML_Connect> task)
     // away finds it under the lock.
     this.m_task_OML_Connect = task;
     // True means only that the native library accepted the request; the outcome comes later
-    // through WndProc. On false the task stays stored and is never completed by this method.
+    // through WndProc. On false the task is dropped again, so no later result is routed to it.
     flag = (int) OmlApi.OML_Connect(this.m_oOml, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_Connect = (TaskCompletionSource<Result_OML_Connect>) null;
   }
   return flag;
 }
@@ -184,6 +186,8 @@ public unsafe bool OML_Disconnect(TaskCompletionSource<Result_OML_Disconnect> ta
   {
     this.m_task_OML_Disconnect = task;
     flag = (int) OmlApi.OML_Disconnect(this.m_oOml, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_Disconnect = (TaskCompletionSource<Result_OML_Disconnect>) null;
   }
   return flag;
 }
@@ -206,6 +210,8 @@ public unsafe bool OML_IsSdAvailable(TaskCompletionSource<Result_OML_IsSdAvailab
   {
     this.m_task_OML_IsSdAvailable = task;
     flag = (int) OmlApi.OML_IsSdAvailable(this.m_oOml, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_IsSdAvailable = (TaskCompletionSource<Result_OML_IsSdAvailable>) null;
   }
   return flag;
 }
@@ -232,6 +238,8 @@ public unsafe bool OML_GetCapacity(string npMedia, TaskCompletionSource<Result_O
     OmlApi.ConvertString(npMedia, this.m_npSrcFName, 1024U);
     this.m_task_OML_GetCapacity = task;
     flag = (int) OmlApi.OML_GetCapacity(this.m_oOml, this.m_npSrcFName, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_GetCapacity = (TaskCompletionSource<Result_OML_GetCapacity>) null;
   }
   return flag;
 }
@@ -270,6 +278,8 @@ public unsafe bool OML_AuthChallengeV2(string npMedia, TaskCompletionSource<Resu
     OmlApi.ConvertString(npMedia, this.m_npSrcFName, 1024U);
     this.m_task_OML_AuthChallengeV2 = task;
     flag = (int) OmlApi.OML_AuthChallengeV2(this.m_oOml, this.m_npSrcFName, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_AuthChallengeV2 = (TaskCompletionSource<Result_OML_AuthChallengeV2>) null;
   }
   return flag;
 }
@@ -311,6 +321,8 @@ public unsafe bool OML_SetPath(string npFullPath, bool nIsNoCreate, TaskCompleti
     this.m_task_OML_SetPath = task;
     // The booleans are passed to the native side as 1 or 0.
     flag = (int) OmlApi.OML_SetPath(this.m_oOml, this.m_npSrcFName, nIsNoCreate ? 1 : 0, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_SetPath = (TaskCompletionSource<Result_OML_SetPath>) null;
   }
   return flag;
 }
@@ -334,6 +346,8 @@ public unsafe bool OML_GetCName(string npFullPath, TaskCompletionSource<Result_O
     OmlApi.ConvertString(npFullPath, this.m_npSrcFName, 1024U);
     this.m_task_OML_GetCName = task;
     flag = (int) OmlApi.OML_GetCName(this.m_oOml, this.m_npSrcFName, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_GetCName = (TaskCompletionSource<Result_OML_GetCName>) null;
   }
   return flag;
 }
@@ -359,6 +373,8 @@ public unsafe bool OML_Remove(string npEntry, TaskCompletionSource<Result_OML_Re
     OmlApi.ConvertString(npEntry, this.m_npSrcFName, 1024U);
     this.m_task_OML_Remove = task;
     flag = (int) OmlApi.OML_Remove(this.m_oOml, this.m_npSrcFName, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_Remove = (TaskCompletionSource<Result_OML_Remove>) null;
   }
   return flag;
 }
@@ -381,6 +397,8 @@ public unsafe bool OML_FormatSd(TaskCompletionSource<Result_OML_FormatSd> task)
   {
     this.m_task_OML_FormatSd = task;
     flag = (int) OmlApi.OML_FormatSd(this.m_oOml, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_FormatSd = (TaskCompletionSource<Result_OML_FormatSd>) null;
   }
   return flag;
 }
@@ -414,6 +432,8 @@ public unsafe bool OML_GetUserId(TaskCompletionSource<Result_OML_GetUserId> task
   {
     this.m_task_OML_GetUserId = task;
     flag = (int) OmlApi.OML_GetUserId(this.m_oOml, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_GetUserId = (TaskCompletionSource<Result_OML_GetUserId>) null;
   }
   return flag;
 }
@@ -461,6 +481,8 @@ public unsafe bool OML_EndContents(bool nAsCancel, TaskCompletionSource<Result_O
     this.m_task_OML_EndContents = task;
     // nAsCancel is passed as 1 to end the contents as a cancel, and 0 otherwise.
     flag = (int) OmlApi.OML_EndContents(this.m_oOml, this.m_nhOwner, nAsCancel ? 1 : 0) == 1;
+    if (!flag)
+      this.m_task_OML_EndContents = (TaskCompletionSource<Result_OML_EndContents>) null;
   }
   return flag;
 }

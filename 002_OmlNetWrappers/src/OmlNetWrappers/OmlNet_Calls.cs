@@ -41,6 +41,8 @@ public unsafe bool OML_AuthChallenge(string npMedia, REF_AUTH_ID_T npAuthId, Tas
     OmlApi.ConvertString(npMedia, this.m_npSrcFName, 1024U);
     this.m_task_OML_AuthChallenge = task;
     flag = (int) OmlApi.OML_AuthChallenge(this.m_oOml, this.m_npSrcFName, &authId, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_AuthChallenge = (TaskCompletionSource<Result_OML_AuthChallenge>) null;
   }
   return flag;
 }
@@ -55,6 +57,8 @@ public unsafe bool OML_UpdateAuthInfo(string npMedia, REF_AUTH_REG_T npAuthReg, 
     OmlApi.ConvertString(npMedia, this.m_npSrcFName, 1024U);
     this.m_task_OML_UpdateAuthInfo = task;
     flag = (int) OmlApi.OML_UpdateAuthInfo(this.m_oOml, this.m_npSrcFName, &authReg, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_UpdateAuthInfo = (TaskCompletionSource<Result_OML_UpdateAuthInfo>) null;
   }
   return flag;
 }
@@ -67,6 +71,8 @@ public unsafe bool OML_GetList(string npFullPath, TaskCompletionSource<Result_OM
     OmlApi.ConvertString(npFullPath, this.m_npSrcFName, 1024U);
     this.m_task_OML_GetList = task;
     flag = (int) OmlApi.OML_GetList(this.m_oOml, this.m_npSrcFName, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_GetList = (TaskCompletionSource<Result_OML_GetList>) null;
   }
   return flag;
 }
@@ -94,6 +100,8 @@ public unsafe bool OML_SetUserId(REF_USER_ID_T npNewUserId, TaskCompletionSource
     npNewUserId.CopyTo(&userId);
     this.m_task_OML_SetUserId = task;
     flag = (int) OmlApi.OML_SetUserId(this.m_oOml, &userId, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_SetUserId = (TaskCompletionSource<Result_OML_SetUserId>) null;
   }
   return flag;
 }
@@ -110,6 +118,8 @@ public unsafe bool OML_StartContents(string npFullPath, REF_CNAME_T npCName, REF
     OmlApi.ConvertString(npFullPath, this.m_npSrcFName, 1024U);
     this.m_task_OML_StartContents = task;
     flag = (int) OmlApi.OML_StartContents(this.m_oOml, this.m_npSrcFName, &cname, &xorSeed, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_StartContents = (TaskCompletionSource<Result_OML_StartContents>) null;
   }
   return flag;
 }
@@ -126,6 +136,8 @@ public unsafe bool OML_StartContentsV2(string npFullPath, REF_CNAME_V2_T npCName
     OmlApi.ConvertString(npFullPath, this.m_npSrcFName, 1024U);
     this.m_task_OML_StartContentsV2 = task;
     flag = (int) OmlApi.OML_StartContentsV2(this.m_oOml, this.m_npSrcFName, &cname, &xorSeed, enabledCname ? 1 : 0, isXorEncrypt ? 1 : 0, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_StartContentsV2 = (TaskCompletionSource<Result_OML_StartContentsV2>) null;
   }
   return flag;
 }
@@ -145,6 +157,12 @@ public unsafe bool OML_Send(string npSrcFileName, string npMdsrKey, bool nIsMdsr
     this.m_task_OML_Send = task;
     this.m_iProgress = iProgress;
     flag = (int) OmlApi.OML_Send(this.m_oOml, this.m_fp, this.m_npMdsrKey, nIsMdsrNew ? 1 : 0, nIsXorEncrypt ? 1 : 0, this.m_npDestFName, this.m_nhOwner) == 1;
+    if (!flag)
+    {
+      OmlApi.fclose(this.m_fp);
+      this.m_fp = null;
+      this.m_task_OML_Send = (TaskCompletionSource<Result_OML_Send>) null;
+    }
   }
   return flag;
 }
@@ -158,6 +176,8 @@ public unsafe bool OML_Recv(string npSrcFName, TaskCompletionSource<Result_OML_R
     this.m_task_OML_Recv = task;
     this.m_iProgress = iProgress;
     flag = (int) OmlApi.OML_Recv(this.m_oOml, this.m_npSrcFName, this.m_nhOwner) == 1;
+    if (!flag)
+      this.m_task_OML_Recv = (TaskCompletionSource<Result_OML_Recv>) null;
   }
   return flag;
 }
