@@ -42,7 +42,7 @@ namespace TorveTia
                 // memory, so a token set here is still there after a restart.
                 GeckoPreferences.Save(PreferencesFilename);
 
-                EduLibCommon.OutputLog("add token", new string[]{host, name, value});
+                EduLibCommon.OutputLog("add token", new string[]{host, name});
             }));
         }
 

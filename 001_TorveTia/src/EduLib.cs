@@ -87,9 +87,9 @@ namespace TorveTia
 
         public nsIURI NewURI(nsAUTF8StringBase aSpec, string aOriginCharset, nsIURI aBaseURI)
         {
-            //aBaseURI（本来はURI）を文字列に変換
+            //aBaseURI（本来はURI）を文字列に変換（絶対アドレスではnull）
             nsAUTF8StringBase test = new nsAUTF8String();
-            aBaseURI.GetSpecAttribute(test);
+            aBaseURI?.GetSpecAttribute(test);
             string aBaseURIstring = test.ToString();
 
             nsIURI result = null;
@@ -125,7 +125,7 @@ namespace TorveTia
             nsIChannel iface = null;
             try
             {
-                iface = Xpcom.GetService<nsIChannel>("@mozilla.org/network/input-stream-channel;1");
+                iface = Xpcom.CreateInstance<nsIChannel>("@mozilla.org/network/input-stream-channel;1");
                 //ｃｈａｎｎｅｌのデータ長を0に設定
                 iface.SetContentLengthAttribute(0);
 

@@ -244,9 +244,10 @@ namespace TorveTia
 
             // WhenAny completes with whichever task finishes first. The timed-out task is not
             // cancelled and keeps running. A faulted or cancelled task also counts as finished in
-            // time, and this overload does not rethrow its exception.
+            // time, and awaiting it rethrows its exception.
             if (task == await Task.WhenAny(task, timeoutTask).ConfigureAwait(false))
             {
+                await task.ConfigureAwait(false);
                 return;
             }
             
@@ -255,8 +256,8 @@ namespace TorveTia
 
         public static async Task<T> TimeoutAsync<T>(this Task<T> task, int millisecondsTimeout)
         {
-            // The same timeout is applied first; the task is then awaited directly, which returns
-            // its value or rethrows its exception.
+            // The same timeout is applied first, which also rethrows the task's exception; the
+            // task is then awaited directly for its value.
             await TimeoutAsync((Task)task, millisecondsTimeout).ConfigureAwait(false);
 
             return await task;

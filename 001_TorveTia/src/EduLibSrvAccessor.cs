@@ -67,6 +67,11 @@ namespace TorveTia
         public bool IsDownloadEnd { get; private set; }
 
         /// <summary>
+        /// ダウンロード処理の失敗フラグ
+        /// </summary>
+        public bool IsDownloadError { get; private set; }
+
+        /// <summary>
         /// ダウンロード中のコンテンツ名 
         /// </summary>
         public string DownloadContentName { get; private set; }
@@ -502,8 +507,9 @@ namespace TorveTia
                 EduLibCommon.OutputLog("ダウンロードディレクトリ", new string[] { tmpDir });
                 // This is cleared before the request starts and set to true only in ReadCallback
                 // at end of stream. Callers poll it to know when the file is complete. A failure
-                // in the async chain leaves it false.
+                // in the async chain leaves it false and sets IsDownloadError instead.
                 this.IsDownloadEnd = false;
+                this.IsDownloadError = false;
 
                 HttpWebRequest request = WebRequest.Create(targetUri) as HttpWebRequest;
 
@@ -550,31 +556,26 @@ namespace TorveTia
                 }
 
                 // Only the response is awaited asynchronously. The catch below covers failures up
-                // to this point; a failure in the callback is only logged.
+                // to this point; a failure in the callback is logged and sets IsDownloadError.
                 request.BeginGetResponse(iar => LogCallbackFailure(() =>
                     {
                         // レスポンスを受け取る
                         var response = request.EndGetResponse(iar);
 
-                        // ContentLength is -1 when the server sends no length, and values over 2
-                        // GB overflow the int cast. The json branch below allocates a buffer of
-                        // this size, so it needs a real length to work.
-                        int fileSize = (int)response.ContentLength;
                         Stream stream = response.GetResponseStream();
 
                         byte[] bytes = new byte[1024 * 4];
 
                         // An error from the server arrives as a JSON body instead of a file. Its
-                        // text becomes the WebException message. A single Read may return fewer
-                        // than fileSize bytes, so only a partial message may be captured.
+                        // whole text, read to the end whether or not a length was sent, becomes
+                        // the WebException message.
                         if (response.ContentType.Contains("json")) {
-                            byte[] resultCon = new byte[fileSize];
+                            string resultCon = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
                             // This exception, and every other one thrown in this lambda, is raised
-                            // on the I/O callback thread and only logged by LogCallbackFailure, and
-                            // IsDownloadEnd stays false.
-                            stream.Read(resultCon, 0, fileSize);
+                            // on the I/O callback thread and logged by LogCallbackFailure, which
+                            // sets IsDownloadError; IsDownloadEnd stays false.
                             request.Abort();
-                            throw new WebException(Encoding.UTF8.GetString(resultCon));
+                            throw new WebException(resultCon);
                         } else if (!response.ContentType.Contains("application/octet-stream")) {
                             request.Abort();
                             throw new Exception("サーバサイドダウンロードエラー");
@@ -614,9 +615,8 @@ namespace TorveTia
                             request.Abort();
                             throw new Exception("サーバサイドダウンロードエラー");
                         }
-                        // The FileStream opened here is closed only in ReadCallback when the
-                        // stream reaches its end. If a read throws partway, the file handle stays
-                        // open.
+                        // The FileStream opened here is closed in ReadCallback when the stream
+                        // reaches its end, or when a read or write there throws partway.
                         DownloadFileRequestState state = new DownloadFileRequestState
                         {
                             Stream = stream,
@@ -715,9 +715,11 @@ namespace TorveTia
                     nowStream.BeginRead(fileInfo.Bytes, 0, 4 * 1024, new AsyncCallback(ReadCallback), fileInfo);
                 } else {
                     // A zero-length read marks the end of the stream. Only then is the file closed
-                    // and IsDownloadEnd raised. The response stream itself is not closed here.
+                    // and IsDownloadEnd raised. The response stream is closed too, which frees its
+                    // connection for the next download.
                     fileInfo.WriteStream.Close();
                     fileInfo.WriteStream.Dispose();
+                    nowStream.Close();
 
                     EduLibCommon.OutputLog("ダウンロード完了");
                     this.IsDownloadEnd = true;
@@ -727,16 +729,21 @@ namespace TorveTia
                 // EduLibのログ出力
                 EduLibCommon.OutputLog(e.Message);
                 EduLibCommon.OutputLog(e.StackTrace);
-                // This runs on a thread-pool callback, so no caller could catch a rethrow. The log
-                // lines above are the only record, and IsDownloadEnd stays false.
+                // This runs on a thread-pool callback, so no caller could catch a rethrow. The
+                // failure is reported through IsDownloadError, and IsDownloadEnd stays false. Both
+                // streams are closed so that the partial file is not left open.
+                DownloadFileRequestState fileInfo = (DownloadFileRequestState)ar.AsyncState;
+                LogCallbackFailure(fileInfo.Stream.Close);
+                LogCallbackFailure(fileInfo.WriteStream.Close);
+                this.IsDownloadError = true;
             }
         }
 
         /// <summary>
-        /// 受信側のコールバックを実行し、失敗はログに残すだけにします（スレッドプールに例外を投げない）。
+        /// 受信側のコールバックを実行し、失敗はログに残してダウンロードの失敗とします（スレッドプールに例外を投げない）。
         /// </summary>
         /// <param name="callback">コールバック処理</param>
-        private static void LogCallbackFailure(Action callback) {
+        private void LogCallbackFailure(Action callback) {
             try {
                 callback();
             }
@@ -744,6 +751,7 @@ namespace TorveTia
                 // EduLibのログ出力
                 EduLibCommon.OutputLog(e.Message);
                 EduLibCommon.OutputLog(e.StackTrace);
+                this.IsDownloadError = true;
             }
         }
 

@@ -108,7 +108,7 @@ namespace TorveTia
             // HTTP通信の監視
             this.observer = new EduLibNetworkObserver(this);
             this.observer.EventAll += OnResponse;
-            this.observer.Event302 += e => EduLibCommon.OutputLog("302", e.Channel.Uri.ToString());
+            this.observer.Event302 += e => EduLibCommon.OutputLog("302", e.Channel.Uri.GetLeftPart(UriPartial.Path));
             this.observer.Event401 += e => OnUnauthorized(EventArgs.Empty);
             this.observer.Event404 += e => ShowErrorPage();
             this.observer.Event500 += e => ShowErrorPage();
@@ -595,6 +595,10 @@ namespace TorveTia
                 {
                     while (!accessor.IsDownloadEnd)
                     {
+                        if (accessor.IsDownloadError)
+                        {
+                            throw new Exception("ダウンロードエラー");
+                        }
                         await Task.Delay(100);
                     }
                 }).TimeoutAsync(DOWNLOAD_TIMEOUT);

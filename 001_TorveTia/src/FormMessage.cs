@@ -67,52 +67,53 @@ namespace TorveTia
 			Invoke(new MethodInvoker(delegate
 			{
 				// The layer is built only after the main window has loaded and has a non-zero
-				// client height; before loading, the dialog shows undimmed and closing only clears
-				// the messageList entry.
-				if (fmMain.isLoaded)
+				// client height; otherwise the dialog shows undimmed and closing only clears the
+				// messageList entry.
+				if (fmMain.isLoaded && fmMain.ClientSize.Height > 0)
 				{
-					if (fmMain.ClientSize.Height > 0)
+					fmLayer = new FormLayer
 					{
-						fmLayer = new FormLayer
+						Size = fmMain.ClientSize,
+						StartPosition = FormStartPosition.Manual,
+						Location = fmMain.PointToScreen(fmMain.ClientRectangle.Location),
+						BackColor = ColorTranslator.FromHtml("#000000"),
+						Opacity = 0.5
+					};
+					fmLayer.Show();
+					// The chain main window, then layer, then dialog keeps the layer above the
+					// main window and the dialog above the layer; disabling the main window
+					// blocks clicks that pass through the layer.
+					fmMain.AddOwnedForm(fmLayer);
+					fmMain.Enabled = false;
+					fmLayer.AddOwnedForm(this);
+					// Keeps the layer over the main client area while the main window is moved
+					// or resized, until this dialog closes.
+					EventHandler move = delegate
+					{
+						fmMain.Invoke(new MethodInvoker(delegate
 						{
-							Size = fmMain.ClientSize,
-							StartPosition = FormStartPosition.Manual,
-							Location = fmMain.PointToScreen(fmMain.ClientRectangle.Location),
-							BackColor = ColorTranslator.FromHtml("#000000"),
-							Opacity = 0.5
-						};
-						fmLayer.Show();
-						// The chain main window, then layer, then dialog keeps the layer above the
-						// main window and the dialog above the layer; disabling the main window
-						// blocks clicks that pass through the layer.
-						fmMain.AddOwnedForm(fmLayer);
-						fmMain.Enabled = false;
-						fmLayer.AddOwnedForm(this);
-						// Keeps the layer over the main client area while the main window is moved
-						// or resized.
-						fmMain.Move += delegate
+							fmLayer.Location = fmMain.PointToScreen(fmMain.ClientRectangle.Location);
+						}));
+					};
+					EventHandler resize = delegate
+					{
+						fmMain.Invoke(new MethodInvoker(delegate
 						{
-							fmMain.Invoke(new MethodInvoker(delegate
-							{
-								fmLayer.Location = fmMain.PointToScreen(fmMain.ClientRectangle.Location);
-							}));
-						};
-						fmMain.Resize += delegate
+							fmLayer.Size = fmMain.ClientSize;
+						}));
+					};
+					fmMain.Move += move;
+					fmMain.Resize += resize;
+					base.FormClosing += delegate
+					{
+						fmMain.Invoke(new MethodInvoker(delegate
 						{
-							fmMain.Invoke(new MethodInvoker(delegate
-							{
-								fmLayer.Size = fmMain.ClientSize;
-							}));
-						};
-						base.FormClosing += delegate
-						{
-							fmMain.Invoke(new MethodInvoker(delegate
-							{
-								fmMain.Enabled = true;
-							}));
-							fmMain.messageList.Remove(message);
-						};
-					}
+							fmMain.Move -= move;
+							fmMain.Resize -= resize;
+							fmMain.Enabled = true;
+						}));
+						fmMain.messageList.Remove(message);
+					};
 				}
 				else
 				{
@@ -220,6 +221,7 @@ namespace TorveTia
 			e.Graphics.DrawLine(pen, new Point(rectangle.Left, rectangle.Top), new Point(rectangle.Width - 1, rectangle.Top));
 			e.Graphics.DrawLine(pen, new Point(rectangle.Left, rectangle.Top), new Point(rectangle.Left, rectangle.Height - 1));
 			e.Graphics.DrawLine(pen, new Point(rectangle.Width - 1, rectangle.Top), new Point(rectangle.Width - 1, rectangle.Height - 1));
+			pen.Dispose();
 			base.OnPaint(e);
 		}
 
@@ -230,6 +232,7 @@ namespace TorveTia
 			e.Graphics.DrawLine(pen, new Point(rectangle.Left, rectangle.Height - 1), new Point(rectangle.Width - 1, rectangle.Height - 1));
 			e.Graphics.DrawLine(pen, new Point(rectangle.Left, rectangle.Top), new Point(rectangle.Left, rectangle.Height - 1));
 			e.Graphics.DrawLine(pen, new Point(rectangle.Width - 1, rectangle.Top), new Point(rectangle.Width - 1, rectangle.Height - 1));
+			pen.Dispose();
 			base.OnPaint(e);
 		}
 

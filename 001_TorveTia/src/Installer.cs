@@ -56,7 +56,7 @@ namespace TorveTia
                     // shows it again and then throws.
                     for (int i = 0; i < 2; i++) {
                         // インストール作業
-                        Process prc = Process.Start(drivePath, "/sw");
+                        using Process prc = Process.Start(drivePath, "/sw");
                         // The wait is required before ExitCode can be read.
                         prc.WaitForExit();
                         // ドライバインストールに成功している

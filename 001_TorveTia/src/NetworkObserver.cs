@@ -91,13 +91,14 @@ namespace TorveTia
 			}
 			else
 			{
-				EduLibCommon.OutputLog("NO Authorization Header!", channel.Uri.OriginalString);
+				// Addresses are logged without their query, which can carry the access token.
+				EduLibCommon.OutputLog("NO Authorization Header!", channel.Uri.GetLeftPart(UriPartial.Path));
 			}
 			// The device details are serialized again for each main document, so the header
 			// follows the current ActiveDeviceInfo.
 			if (channel.Instance.GetIsMainDocumentChannelAttribute())
 			{
-				EduLibCommon.OutputLog("Request", channel.Uri.OriginalString);
+				EduLibCommon.OutputLog("Request", channel.Uri.GetLeftPart(UriPartial.Path));
 				channel.SetRequestHeader("User-Agent", userAgent, throwOnError: false);
 				channel.SetRequestHeader("Connect-Device", JsonUtility.Serialize(fmMain.ActiveDeviceInfo), throwOnError: false);
 			}
@@ -109,7 +110,7 @@ namespace TorveTia
 			{
 				return;
 			}
-			EduLibCommon.OutputLog(string.Concat("Response(", channel.ResponseStatus, ")", channel.Uri));
+			EduLibCommon.OutputLog(string.Concat("Response(", channel.ResponseStatus, ")", channel.Uri.GetLeftPart(UriPartial.Path)));
 			// For example 302, 302, 302 gives loopCount 0, 1 and 2, and a later 200 resets it to
 			// 0.
 			if (lastEvent == channel.ResponseStatus && channel.ResponseStatus != 200)

@@ -66,6 +66,11 @@ namespace TorveTia
         /// </summary>
         private bool isVuclibInit = true;
 
+        /// <summary>
+        /// 通知コールバック（ネイティブ側が後から呼ぶので、回収されないように保持する）
+        /// </summary>
+        private CallbackDef notifyCallback;
+
         #endregion フィールド
         //**************************************************************************************************
         #region 定義
@@ -306,7 +311,8 @@ namespace TorveTia
 
                 // Enumeration reports devices through NotifyCallback, which fills deviceNameList;
                 // GetDeviceList then waits for that list to settle.
-                int ret = VucLibEnumrateDevice(Marshal.GetFunctionPointerForDelegate(new CallbackDef(NotifyCallback)), 0);
+                notifyCallback = new CallbackDef(NotifyCallback);
+                int ret = VucLibEnumrateDevice(Marshal.GetFunctionPointerForDelegate(notifyCallback), 0);
                 if (ret < 0)
                 {
                     isConnectProc = false;
@@ -349,6 +355,7 @@ namespace TorveTia
                         LpDisconnect();
                         EduLibCommon.OutputLog("ConnectCheck: Conneted device dispose");
                     }
+                    isConnectProc = false;
                     return (int)EduLibConstant.eConnectDeviceChangeStatus.DISCONNECT;
                 }
                 else if (isConnected && deviceNameList.Contains(currentDeviceName))
@@ -377,6 +384,7 @@ namespace TorveTia
                 else
                 {
                     EduLibCommon.OutputLog("ConnectCheck: device open error", retHandle.ToString(), handle.ToString());
+                    isConnectProc = false;
                     return -1;
                 }
 

@@ -39,11 +39,6 @@ namespace Gecko
             throw new ArgumentException("unknown contract: " + contractId);
         }
 
-        public static T GetService<T>(string contractId)
-        {
-            return CreateInstance<T>(contractId);
-        }
-
         public static ObserverService ObserverService { get; } = new ObserverService();
 
         internal static void NotifyObservers(nsISupports subject, string topic)

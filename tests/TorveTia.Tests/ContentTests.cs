@@ -132,11 +132,15 @@ namespace TorveTia.Tests
         public void TooLargeContentAndRefusedDownloadShowMessages()
         {
             WriteCalculator(free: 1000000);
-            using (var server = TestHelper.StartServer())
+            using (var server = TestHelper.StartServer("Content=0666,000,../outside,1.00,1,100"))
             using (var app = Start(server))
             {
                 app.Click("大容量データ をダウンロード");
                 Assert.Equal(Properties.Resources.CELE0005, TestHelper.Answer("buttonOk", 60000));
+
+                // ダウンロードの受信側の失敗は、待ち切らずにすぐ知らせる
+                app.Click("outside をダウンロード");
+                Assert.Equal(Properties.Resources.CELE0008, TestHelper.Answer("buttonOk"));
 
                 app.Browser.Navigate(EduLibConstant.CONTENT_DL_REQUEST + "?func_num=9999&sub_func_num=000&storage_kbn=0");
                 Assert.Equal("コンテンツが見つかりません。", TestHelper.Answer("buttonOk"));

@@ -87,6 +87,15 @@ namespace TorveTia.Tests
             }
         }
 
+        /// <summary>基準のない絶対アドレスも edulib のアドレスになる</summary>
+        [Fact]
+        public void EduLibAddressWithoutBaseIsParsed()
+        {
+            var spec = new Gecko.nsAUTF8String();
+            new EduLib().NewURI(new Gecko.nsAUTF8String(EduLibConstant.LOGOUT_REQUEST), "UTF-8", null).GetSpecAttribute(spec);
+            Assert.Equal(EduLibConstant.LOGOUT_REQUEST, spec.ToString());
+        }
+
         [Fact]
         public void InstallerRetriesOnceThenAborts()
         {

@@ -65,19 +65,33 @@ namespace TorveTia.Tests
                 // メイン画面と同じく同期コンテキストのないスレッドから呼ぶ（受信側の例外は記録だけになる）
                 var accessor = Accessor(server);
                 var outside = Accessor(server);
+                var unauthorized = new EduLibSrvAccessor(typeof(EducationalLibrary).Assembly.Location, EduLibConstant.AUTH_SERVER_BASE_URL, "unknown-token", new ProxyInfo());
                 Task.Run(() =>
                 {
                     // JSON のエラー本文（ファイル順序が範囲外）
                     accessor.RequestContentDownload(Request("0012", 9, 2), form, tmpDir, "英和辞典", "2");
                     // フォルダの外を指す名前
                     outside.RequestContentDownload(Request("0666", 1, 1), form, tmpDir, "outside", "1");
+                    // HTTP のエラー（401）
+                    unauthorized.RequestContentDownload(Request("0012", 1, 2), form, tmpDir, "英和辞典", "2");
                 }).Wait();
-                System.Threading.Thread.Sleep(1000);
-                Assert.False(accessor.IsDownloadEnd);
-                Assert.False(outside.IsDownloadEnd);
+                // 失敗は終了ではなく失敗として知らせる
+                foreach (var refused in new[] { accessor, outside, unauthorized })
+                {
+                    TestHelper.WaitUntil(() => refused.IsDownloadError, "download error");
+                    Assert.False(refused.IsDownloadEnd);
+                }
                 Assert.Empty(Directory.GetFiles(tmpDir));
                 Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(tmpDir), "outside_1.bin")));
             }
+        }
+
+        /// <summary>時間内に失敗したタスクの例外は、時間切れの待ちからも投げられる</summary>
+        [Fact]
+        public async Task TimeoutRethrowsTheFailureOfTheTask()
+        {
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Task.Run(() => throw new InvalidOperationException()).TimeoutAsync(10000));
+            await Assert.ThrowsAsync<TimeoutException>(() => Task.Delay(10000).TimeoutAsync(10));
         }
 
         [Fact]

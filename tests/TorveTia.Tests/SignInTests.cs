@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -16,6 +17,11 @@ namespace TorveTia.Tests
         [Fact]
         public void SignInStoresTokenAndOpensMyLibraryAlsoAfterRestart()
         {
+            // ログを出す設定でも、トークンはログに書かれない
+            TestHelper.WriteConfig(log: true);
+            var trace = new StringWriter();
+            var listener = new TextWriterTraceListener(trace);
+            Trace.Listeners.Add(listener);
             using (TestHelper.StartServer())
             {
                 using (var app = new RunningApp())
@@ -35,6 +41,9 @@ namespace TorveTia.Tests
                     app.WaitForPage("利用者: alice");
                 }
             }
+            Trace.Listeners.Remove(listener);
+            Assert.Contains("add token", trace.ToString());
+            Assert.DoesNotContain(TestHelper.StoredToken(), trace.ToString());
         }
 
         [Fact]

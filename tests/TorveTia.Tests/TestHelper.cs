@@ -20,10 +20,10 @@ namespace TorveTia.Tests
         public static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
 
         /// <summary>スタブサーバーを指す Config.ini を書く（PaymentDomain は設定値の反映を見るため）</summary>
-        public static void WriteConfig(string host = "localhost")
+        public static void WriteConfig(string host = "localhost", bool log = false)
         {
             File.WriteAllText(Path.Combine(BaseDir, "Config.ini"),
-                "[Log]\nOutput=\n[Auth]\nAuthServerDomain=" + host + "\nAuthBaseUrl=http://{0}:" + PORT + "/\n"
+                "[Log]\nOutput=" + (log ? "True" : "") + "\n[Auth]\nAuthServerDomain=" + host + "\nAuthBaseUrl=http://{0}:" + PORT + "/\n"
                 + "ExternalLoginUrl=http://" + host + ":" + PORT + "/\nAuthResponseUrl=http://{0}:" + PORT + "/edulib-model/auth/login/success\n"
                 + "LogoutPageUrl=http://" + host + ":" + PORT + "/logout\n[GMO]\nPaymentDomain=pay.example\nPaymentBaseUrl=\n[Network]\nUseProxy=\n");
         }

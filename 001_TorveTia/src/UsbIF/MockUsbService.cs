@@ -191,14 +191,15 @@ namespace TorveTia.UsbIF
                         /// ･･アカウントの登録
                         REF_AUTH_REG_T authRegisterInfo = new REF_AUTH_REG_T();
 
-                        // Statuses other than timeout and registration error, including other
-                        // failures, fall through and mark the card as authenticated.
+                        // Only a successful registration marks the card as authenticated; every
+                        // other status ends the connection as a timeout or failure.
                         State_OML_Normal updAuth = mos.State_OML_UpdateAuthInfo;
                         EduLibCommon.OutputLog("ConnectOnDeviceChange: OML_UpdateAuthInfoAsync", EduLibCommon.GetEnumName(updAuth));
                         // タイムアウト
                         if (updAuth == State_OML_Normal.REF_OMLE_TIMEDOUT) { return eUsbResultState_Connect.Timeout; }
                         // 認証エラー
                         else if (updAuth == State_OML_Normal.OML_E_AUTH_REGISTRATION) { return eUsbResultState_Connect.Fail; }
+                        else if (updAuth != State_OML_Normal.REF_OMLE_OK) { return eUsbResultState_Connect.Fail; }
                         DeviceInfo.IsAuthenticatedSdcard = true;
                     }
                     return eUsbResultState_Connect.Connected;

@@ -15,9 +15,9 @@ omlNet=new OmlNet(hnOwner);}
 public void WndProc(ref Message m)
 {
 // Completions from the library arrive through window messages, so the owner form must forward its
-// messages here or the pending awaits never finish. The pointer-sized parameters are narrowed with
-// ToInt32, which throws OverflowException for values outside the 32-bit range.
-omlNet?.WndProc(new WindowMessage{Msg=m.Msg,LParam=m.LParam.ToInt32(),WParam=m.WParam.ToInt32()});
+// messages here or the pending awaits never finish. The pointer-sized parameters are cut to their low
+// 32 bits, so another message's pointer above that range does not throw.
+omlNet?.WndProc(new WindowMessage{Msg=m.Msg,LParam=(int)m.LParam.ToInt64(),WParam=(int)m.WParam.ToInt64()});
 }public Result_OML_Init OML_Init(REF_OML_TIMEOUTS_T npTimeouts,REF_OML_RETRY_T npRetry)
 {
 var res=omlNet.OML_Init(npTimeouts,npRetry);
@@ -30,9 +30,10 @@ return res;
 // called unconditionally on shutdown.
 if(!IsInit){return new Result_OML_Deinit{State=State_OML_Okng.REF_OMLE_OK};}
 var res=omlNet.OML_Deinit();
-// The initialized flag is cleared even if the library reports failure. The connected flag is left
-// as it is.
+// Both flags are cleared even if the library reports failure, so device calls are refused until the
+// link is initialized and connected again.
 IsInit=false;
+IsConnected=false;
 return res;
 }private static readonly AsyncLock _asyncLock=new AsyncLock();
 public async Task<Result_OML_Connect>OML_ConnectAsync()
