@@ -13,13 +13,13 @@ internal struct exception_ptr
   [SpecialName]
   public static unsafe void Copy(exception_ptr* destination, exception_ptr* source)
   {
-    OmlApi.__ExceptionPtrCopy((void*) destination, (void*) source);
+    OmlApi.__ExceptionPtrCopy(destination, source);
   }
 
   [SpecialName]
   public static unsafe void Destroy(exception_ptr* target)
   {
-    OmlApi.__ExceptionPtrDestroy((void*) target);
+    OmlApi.__ExceptionPtrDestroy(target);
   }
 }
 }
