@@ -216,7 +216,7 @@ namespace TorveTia
 			// Draws the top, left and right edges, and panelBottom draws the bottom, left and
 			// right, so together they frame the dialog; far edges use Width - 1 because a 710-wide
 			// panel ends at x = 709.
-			Pen pen = new Pen(ColorTranslator.FromHtml("#003296"));
+			Pen pen = new Pen(ColorTranslator.FromHtml(BorderColor));
 			Rectangle rectangle = new Rectangle(0, 0, ((Panel)sender).Width, ((Panel)sender).Height);
 			e.Graphics.DrawLine(pen, new Point(rectangle.Left, rectangle.Top), new Point(rectangle.Width - 1, rectangle.Top));
 			e.Graphics.DrawLine(pen, new Point(rectangle.Left, rectangle.Top), new Point(rectangle.Left, rectangle.Height - 1));
@@ -227,7 +227,7 @@ namespace TorveTia
 
 		private void panelBottom_Paint(object sender, PaintEventArgs e)
 		{
-			Pen pen = new Pen(ColorTranslator.FromHtml("#003296"));
+			Pen pen = new Pen(ColorTranslator.FromHtml(BorderColor));
 			Rectangle rectangle = new Rectangle(0, 0, ((Panel)sender).Width, ((Panel)sender).Height);
 			e.Graphics.DrawLine(pen, new Point(rectangle.Left, rectangle.Height - 1), new Point(rectangle.Width - 1, rectangle.Height - 1));
 			e.Graphics.DrawLine(pen, new Point(rectangle.Left, rectangle.Top), new Point(rectangle.Left, rectangle.Height - 1));
@@ -280,7 +280,7 @@ namespace TorveTia
 			buttonNo.BackColor = ColorTranslator.FromHtml("#FFFFFF");
 		}
 
-		private void buttonOk_MouseLaeve(object sender, EventArgs e)
+		private void buttonOk_MouseLeave(object sender, EventArgs e)
 		{
 			buttonOk.ForeColor = ColorTranslator.FromHtml("#003296");
 			buttonOk.BackColor = ColorTranslator.FromHtml("#FFFFFF");
@@ -288,12 +288,12 @@ namespace TorveTia
 
 		protected override void WndProc(ref Message m)
 		{
-			switch ((ETC)(uint)m.Msg)
+			switch ((ETC)m.Msg)
 			{
 			case ETC.WM_SYSCOMMAND:
 				// Masking off the low four bits, which Windows uses internally, leaves the command
 				// code; the two matching commands never reach default handling.
-				if ((m.WParam.ToInt64() & 0xFFF0) == 61536 || (m.WParam.ToInt64() & 0xFFF0) == 61488)
+				if ((m.WParam.ToInt64() & 0xFFF0) == EduLibConstant.SC_CLOSE || (m.WParam.ToInt64() & 0xFFF0) == EduLibConstant.SC_MAXIMIZE)
 				{
 					return;
 				}
@@ -301,9 +301,9 @@ namespace TorveTia
 			case ETC.WM_SIZE:
 				// A size message with wParam 2 is answered with a system command sent to this
 				// window, and the size message itself is not passed on.
-				if (m.WParam.ToInt64() == 2)
+				if (m.WParam.ToInt64() == EduLibConstant.WM_SIZE_MAXIMIZE)
 				{
-					SendMessage(base.Handle, 274, 61728, 0);
+					SendMessage(base.Handle, (int)ETC.WM_SYSCOMMAND, (int)EduLibConstant.SC_RESTORE, 0);
 					return;
 				}
 				break;
@@ -322,9 +322,9 @@ namespace TorveTia
 			// ignored.
 			if (message.Contains("@@@"))
 			{
-				string[] array = message.Split(new string[1] { "@@@" }, StringSplitOptions.None);
-				labelMessage.Text = array[0];
-				labelText.Text = array[1];
+				string[] parts = message.Split(new string[1] { "@@@" }, StringSplitOptions.None);
+				labelMessage.Text = parts[0];
+				labelText.Text = parts[1];
 			}
 			else
 			{

@@ -637,7 +637,7 @@ namespace TorveTia
                 deviceInfo.procSts_ProductModelName = eVucProcStatus.ProcStart;
                 deviceInfo.isResponse_ProductModelName = false;
 
-                ret = SendHdr((byte)EduLibConstant.CMD_PRODUCT_NO, 0);
+                ret = SendHdr(EduLibConstant.CMD_PRODUCT_NO, 0);
                 if (ret >= 0)
                 {
                     ret = -1;
@@ -700,7 +700,7 @@ namespace TorveTia
             {
                 deviceInfo.procSts_MacAddress = eVucProcStatus.ProcStart;
 
-                ret = SendHdr((byte)EduLibConstant.CMD_GET_MAC_ADDRESS, 0);
+                ret = SendHdr(EduLibConstant.CMD_GET_MAC_ADDRESS, 0);
                 if (ret >= 0)
                 {
                     ret = -1;
@@ -757,7 +757,7 @@ namespace TorveTia
             {
                 deviceInfo.procSts_FirmwareVersion = eVucProcStatus.ProcStart;
 
-                ret = SendHdr((byte)EduLibConstant.CMD_PRODUCT_VER, 0);
+                ret = SendHdr(EduLibConstant.CMD_PRODUCT_VER, 0);
                 if (ret >= 0)
                 {
                     ret = -1;
@@ -811,7 +811,7 @@ namespace TorveTia
             {
                 deviceInfo.procSts_StorageSize = eVucProcStatus.ProcStart;
 
-                ret = SendHdr((byte)EduLibConstant.CMD_STO_INFO, 0);
+                ret = SendHdr(EduLibConstant.CMD_STO_INFO, 0);
                 if (ret >= 0)
                 {
                     ret = -1;
@@ -867,7 +867,7 @@ namespace TorveTia
             {
                 deviceInfo.procSts_AddContents = eVucProcStatus.ProcStart;
 
-                ret = SendHdr((byte)EduLibConstant.CMD_CONT_LIST, 0);
+                ret = SendHdr(EduLibConstant.CMD_CONT_LIST, 0);
                 if (ret >= 0)
                 {
                     ret = -1;
@@ -929,7 +929,7 @@ namespace TorveTia
                 // ASCII text.
                 if (isAll)
                 {
-                    ret = SendHdr((byte)EduLibConstant.CMD_DLT_CONTENT, 3);
+                    ret = SendHdr(EduLibConstant.CMD_DLT_CONTENT, 3);
                 }
                 else
                 {
@@ -950,7 +950,7 @@ namespace TorveTia
                     byte[] dt = Encoding.ASCII.GetBytes(sb.ToString());
                     int dtSize = dt.Length;
 
-                    ret = SendData((byte)EduLibConstant.CMD_DLT_CONTENT, 0x00, dt, dtSize);
+                    ret = SendData(EduLibConstant.CMD_DLT_CONTENT, 0x00, dt, dtSize);
                 }
 
                 if (ret >= 0)
@@ -1045,7 +1045,7 @@ namespace TorveTia
 
                 deviceInfo.procSts_ContentsUpdate = eVucProcStatus.ProcStart;
 
-                ret = SendHdr((byte)EduLibConstant.CMD_UPDATE, (byte)updMode);
+                ret = SendHdr(EduLibConstant.CMD_UPDATE, (byte)updMode);
 
                 // READYコマンド(CMD_READY_TRANS)待機  & 受領返信
                 int sts_w = await LpUpdateWaitTransfer();
@@ -1182,14 +1182,14 @@ namespace TorveTia
                 // reported as 0.
                 if (fileSize == 0)
                 {
-                    ret = SendHdr((byte)EduLibConstant.CMD_TRANS_FILE, 0x05);
+                    ret = SendHdr(EduLibConstant.CMD_TRANS_FILE, 0x05);
                     return 0;
                 }
 
                 // The first frame carries the total file size as 8 bytes from the long; the chunks
                 // follow.
                 byte[] byteSize = BitConverter.GetBytes(fileSize);
-                ret = SendData((byte)EduLibConstant.CMD_TRANS_FILE, 0x0E, byteSize, byteSize.Length);
+                ret = SendData(EduLibConstant.CMD_TRANS_FILE, 0x0E, byteSize, byteSize.Length);
                 if (ret < 0)
                 {
                     deviceInfo.procSts_ContentsUpdate = eVucProcStatus.ProcUpdateErr_DataSend;
@@ -1215,7 +1215,7 @@ namespace TorveTia
                             byte[] byteAry = br.ReadBytes((int)sendSize);
 
                             byte option = (fileSize - fileOffset) > maxSendSize ? (byte)0x04 : (byte)0x05;            // 0x04:INDATA/0x05:LASTDATA
-                            ret = SendData((byte)EduLibConstant.CMD_TRANS_FILE, option, byteAry, (int)sendSize);
+                            ret = SendData(EduLibConstant.CMD_TRANS_FILE, option, byteAry, (int)sendSize);
                             if (ret < 0)
                             {
                                 deviceInfo.procSts_ContentsUpdate = eVucProcStatus.ProcUpdateErr_DataSend;
@@ -1281,7 +1281,7 @@ namespace TorveTia
                 UsbPacketHeader uph = new UsbPacketHeader();
 
                 // CONNECT
-                ret = SendHdr((byte)EduLibConstant.CMD_CHK_STS, 0x04);
+                ret = SendHdr(EduLibConstant.CMD_CHK_STS, 0x04);
                 if (ret < 0)
                 {
                     return;
@@ -1321,7 +1321,7 @@ namespace TorveTia
                     {
                         switch (uph.cmd)
                         {
-                            case (byte)EduLibConstant.CMD_TRANS_FILE:            // ALL-END転送終了
+                            case EduLibConstant.CMD_TRANS_FILE:            // ALL-END転送終了
                                 {
                                     // Option 0x01 on this command is the device's ready signal;
                                     // LpUpdateWaitTransfer waits for the resulting ProcUpdateStart
@@ -1332,7 +1332,7 @@ namespace TorveTia
                                     }
                                 }
                                 break;
-                            case (byte)EduLibConstant.CMD_CHK_STS:              // 制御コマンド
+                            case EduLibConstant.CMD_CHK_STS:              // 制御コマンド
                                 {
                                     switch (uph.opt)
                                     {
@@ -1405,7 +1405,7 @@ namespace TorveTia
                                     }
                                 }
                                 break;
-                            case (byte)EduLibConstant.CMD_PROGRESS:            // データ送信コマンド
+                            case EduLibConstant.CMD_PROGRESS:            // データ送信コマンド
                                 {
                                     // Progress is forwarded only while an update is running; the
                                     // option byte carries the progress value and the first
@@ -1419,7 +1419,7 @@ namespace TorveTia
                                     }
                                 }
                                 break;
-                            case (byte)EduLibConstant.CMD_GET_MAC_ADDRESS:      // MACアドレス取得
+                            case EduLibConstant.CMD_GET_MAC_ADDRESS:      // MACアドレス取得
                                 {
                                     deviceInfo.MacAddress = "";
 
@@ -1446,7 +1446,7 @@ namespace TorveTia
                                     EduLibCommon.OutputLog("☆CMD_GET_MAC_ADDRESS", deviceInfo.MacAddress);
                                 }
                                 break;
-                            case (byte)EduLibConstant.CMD_PRODUCT_NO:           // 品番取得
+                            case EduLibConstant.CMD_PRODUCT_NO:           // 品番取得
                                 {
                                     deviceInfo.ProductModelName = "";
 
@@ -1470,7 +1470,7 @@ namespace TorveTia
                                     EduLibCommon.OutputLog("☆CMD_PRODUCT_NO", deviceInfo.ProductModelName);
                                 }
                                 break;
-                            case (byte)EduLibConstant.CMD_STO_INFO:             // ストレージサイズ取得
+                            case EduLibConstant.CMD_STO_INFO:             // ストレージサイズ取得
                                 {
                                     if (uph.opt == (byte)EduLibConstant.eOption.OP_NORMAL)
                                     {
@@ -1505,7 +1505,7 @@ namespace TorveTia
                                     EduLibCommon.OutputLog("opt", uph.opt.ToString());
                                 }
                                 break;
-                            case (byte)EduLibConstant.CMD_PRODUCT_VER:          // バージョン取得
+                            case EduLibConstant.CMD_PRODUCT_VER:          // バージョン取得
                                 {
                                     if (uph.opt == (byte)EduLibConstant.eOption.OP_NORMAL)
                                     {
@@ -1529,7 +1529,7 @@ namespace TorveTia
                                 }
                                 break;
 
-                            case (byte)EduLibConstant.CMD_DLT_CONTENT:          // 機器コンテンツデータ削除
+                            case EduLibConstant.CMD_DLT_CONTENT:          // 機器コンテンツデータ削除
                                 {
                                     EduLibCommon.OutputLog("☆CMD_DLT_CONTENT");
                                     EduLibCommon.OutputLog("opt", uph.opt.ToString());
@@ -1547,7 +1547,7 @@ namespace TorveTia
                                 }
                                 break;
 
-                            case (byte)EduLibConstant.CMD_CONT_LIST:            // 機器追加コンテンツ＆管理情報取得
+                            case EduLibConstant.CMD_CONT_LIST:            // 機器追加コンテンツ＆管理情報取得
                                 {
                                     EduLibCommon.OutputLog("☆CMD_CONT_LIST");
                                     EduLibCommon.OutputLog("opt", uph.opt.ToString());
