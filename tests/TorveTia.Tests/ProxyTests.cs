@@ -87,7 +87,8 @@ namespace TorveTia.Tests
                 app.Browser.Navigate(server.BaseUrl);
                 AnswerProxy("proxyuser", "proxypass", "buttonLogin");
                 Assert.Equal("proxyuser", app.Form.ProxyServerInfo.user_id);
-                Assert.NotEqual("", app.Form.ProxyServerInfo.proxy_authenticate);
+                // 認証ありの印は、フォームが閉じたあとにメイン画面が付ける
+                TestHelper.WaitUntil(() => app.Form.ProxyServerInfo.proxy_authenticate != "", "proxy_authenticate");
 
                 // 再読み込みでも 407 が続くが、同じ状態の繰り返し（LoopCount 1）なのでフォームは出ない
                 System.Threading.Thread.Sleep(1000);
