@@ -2,7 +2,7 @@
 # スタブサーバー（stubs/EduLibServer）とプログラムを今のディスプレイで起動する。先にビルドしておくこと。
 # Mono の実行ファイルを TorveTia の名前で写して使う（二重起動の確認は、この名前のプロセスを探すため）。
 cd "$(dirname "$0")/.." || exit 1
-out=001_TorveTia/bin/Debug/net48
+out=TorveTia/bin/Debug/net48
 cp stubs/Config.ini "$out/Config.ini"
 server=
 if ! pgrep -f "EduLibServer.exe" >/dev/null; then
